@@ -41,7 +41,7 @@ namespace AllaRio.CoreStorage {
 	}
 	public static class ResourceLedger {
 		public static ResourceSnapshot Snapshot(Player player,float range){return StorageRegistry.NearbyStorageQuery(player,range);}
-		public static List<ResourceCost> Costs(Player player,Piece.Requirement[] requirements,int quality,int multiplier,bool craft){
+		public static List<ResourceCost> Costs(Player player,Piece.Requirement[] requirements,int quality=1,int multiplier=1,bool craft=false){
 			var result=new List<ResourceCost>();
 			var station=craft?player.GetCurrentCraftingStation():null;
 			foreach(var requirement in requirements){

@@ -7,6 +7,9 @@ using CorePlugin = AllaRio.ValheimCore.CorePlugin;
 
 namespace AllaRio.CoreStorage;
 
+/// <summary>Marker for other plug-ins: a container with a component implementing it stays out of the registry.</summary>
+public interface IStorageRegistryExclusion { }
+
 /// <summary>Cached fact about a container; registry indices are incrementally maintained rather than rebuilt.</summary>
 public sealed class StorageEntry
 {

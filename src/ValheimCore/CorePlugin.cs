@@ -495,7 +495,7 @@ namespace AllaRio.ValheimCore
             s.UtilitySlots = utilitySlots.Value; s.ArrowSlotsActive = arrowSlotsActive.Value; s.ConsumableSlotsActive = consumableSlotsActive.Value; s.WorkshopRange = workshopRange.Value; s.CopperGolemRange = copperGolemRange.Value; s.ShieldRange = shieldRange.Value; s.ShieldOpacity = shieldOpacity.Value; s.ComfortRange = comfortRange.Value;
             Settings = s; BuildingModule.ApplyRangeSoon();
         }
-        private void OnDestroy() { EquipmentModule.Shutdown(); RevokeAdmin(); CoreStorage.MaterialSelector.CloseCurrent(); SetVisible(false); Synced = Authorized = false; if (harmony != null) harmony.UnpatchSelf(); Instance = null; }
+        private void OnDestroy() { EquipmentModule.Shutdown(); RevokeAdmin(); CoreStorage.MaterialSelector.CloseCurrent(); SetVisible(false); Synced = Authorized = false; if (harmony != null) harmony.UnpatchAll(harmony.Id); Instance = null; }
 
         private void SetVisible(bool value)
         {
@@ -528,10 +528,11 @@ namespace AllaRio.ValheimCore
                 current.Use();
                 return;
             }
-            if (current.type == EventType.KeyDown && current.keyCode == MenuKey.Value.MainKey)
+            if (current.type == EventType.KeyDown && current.keyCode == MenuKey.Value.MainKey && !CoreInput.IsDown(MenuKey.Value))
             {
                 bool modifiers = true;
-                // The menu key closes the menu only when all of its modifiers are also held.
+                // The menu key closes the menu only when all of its modifiers are also held; a
+                // press that Update already toggled this frame is not handled twice.
                 foreach (KeyCode modifier in MenuKey.Value.Modifiers) modifiers &= Input.GetKey(modifier);
                 if (modifiers) { SetVisible(false); current.Use(); return; }
             }

@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using AllaRio.ValheimCore;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+
+// One plug-in and one patch set per process: the tests take turns.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValheimCore.Tests;
+
+/// <summary>The host's part, as in examples/Host: a stand-in world with the plug-in added.</summary>
+internal static class World
+{
+    public static string ConfigFile => Path.Combine(Paths.ConfigPath, CorePlugin.Id + ".cfg");
+
+    /// <summary>Ends any previous world, then starts a listen host (or a dedicated server in batch
+    /// mode) with a local player, and adds the plug-in as BepInEx does.</summary>
+    public static void Start(bool batchMode = false)
+    {
+        Stop();
+        StandIn.Host.Echo = false;
+        Application.isBatchMode = batchMode;
+        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "valheimcore-tests", Guid.NewGuid().ToString("N"));
+        UnityEngine.Debug.Lines.Clear();
+        new GameObject("ZNet").AddComponent<ZNet>();
+        if (!batchMode) Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
+        new GameObject("BepInEx_Manager").AddComponent<CorePlugin>();
+        StandIn.Host.Frame();
+    }
+
+    public static void Stop()
+    {
+        foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<GameObject>(true).Where(g => g.transform.parent == null))
+            UnityEngine.Object.Destroy(go);
+        Player.m_localPlayer = null;
+        Application.isBatchMode = false;
+    }
+
+    /// <summary>The plug-in's patch classes that Harmony has installed.</summary>
+    public static HashSet<Type> InstalledPatchClasses() =>
+        Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+            .SelectMany(i => i.Prefixes.Concat(i.Postfixes).Concat(i.Transpilers).Concat(i.Finalizers))
+            .Where(p => p.owner == CorePlugin.Id).Select(p => p.PatchMethod.DeclaringType).ToHashSet();
+
+    public static IEnumerable<string> Errors => UnityEngine.Debug.Lines.Where(l => l.StartsWith("[Exception]") || l.StartsWith("[Error"));
+}
