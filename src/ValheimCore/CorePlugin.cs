@@ -384,13 +384,13 @@ namespace AllaRio.ValheimCore
                 if (Single.IsNaN(tod) || Single.IsInfinity(tod) || tod < -1f || tod > 1f || patch.Length > 128) return;
                 if (!CoreSettings.ValidSpeed(s.Built) || !CoreSettings.ValidSpeed(s.Dirt) || !CoreSettings.ValidSpeed(s.Stone) || !CoreSettings.ValidRate(s.TamingSpeed) || !CoreSettings.ValidRate(s.BirthSpeed) || !CoreSettings.ValidRate(s.GrowthSpeed) || !CoreSettings.ValidPercent(s.StarChance) || !CoreSettings.ValidProcessorCapacity(s.ProcessorCapacity) || s.UtilitySlots < 1 || s.UtilitySlots > 3 || s.ArrowSlotsActive < 1 || s.ArrowSlotsActive > 4 || s.ConsumableSlotsActive < 1 || s.ConsumableSlotsActive > 4 || !CoreSettings.ValidWorkshopRange(s.WorkshopRange) || !CoreSettings.ValidCopperGolemRange(s.CopperGolemRange) || !CoreSettings.ValidShieldRange(s.ShieldRange) || !CoreSettings.ValidPercent(s.ShieldOpacity) || !CoreSettings.ValidComfortRange(s.ComfortRange)) return;
                 // wasSynced is true when this is the first snapshot since the session changed or
-                // since Ready lapsed, which forces the building range to be reapplied even if
-                // WorkshopRange did not change.
-                bool wasSynced = !Synced; float oldWorkshopRange = Settings.WorkshopRange;
+                // since Ready lapsed, which forces the building ranges to be reapplied even if
+                // no range changed.
+                bool wasSynced = !Synced; CoreSettings old = Settings;
                 // Each accepted snapshot extends the client lease by 8 seconds; with a query every
                 // 2 seconds, about three replies can be lost before Ready turns false.
                 Settings = s; Authorized = admin; Synced = true; leaseUntil = Time.unscaledTime + 8f;
-                if (wasSynced || !Mathf.Approximately(oldWorkshopRange, s.WorkshopRange)) BuildingModule.ApplyRangeSoon();
+                if (wasSynced || !Mathf.Approximately(old.WorkshopRange, s.WorkshopRange) || !Mathf.Approximately(old.ShieldRange, s.ShieldRange) || !Mathf.Approximately(old.ShieldOpacity, s.ShieldOpacity)) BuildingModule.ApplyRangeSoon();
                 CoreStorage.StoragePolicy.ReceiveFromCore(storageSync, storageRange, craft, craftRange, build, buildRange); serverTimeOfDay = tod;
                 if (status.StartsWith("Serveur") || status.StartsWith("En attente")) status = "Réglages synchronisés avec le serveur.";
             } catch (Exception e) { Logger.LogWarning("État Core invalide : " + e.Message); }
