@@ -15,7 +15,13 @@ namespace UnityEngine
         private static int nextId = 1;
         private readonly int id = nextId++;
         internal bool destroyed;
-        public string name { get; set; } = "";
+        private string nameValue = "";
+        /// <summary>A component's name is its GameObject's name.</summary>
+        public string name
+        {
+            get => this is Component c && c.gameObject != null ? c.gameObject.name : nameValue;
+            set { if (this is Component c && c.gameObject != null) c.gameObject.name = value; else nameValue = value; }
+        }
         public HideFlags hideFlags { get; set; }
 
         public Object() { Live.Add(this); }
