@@ -69,11 +69,13 @@ public partial class Terminal
             commands[command.ToLowerInvariant()] = this;
         }
 
-        /// <summary>False for a cheat command while the context has cheats off, unless the allowed
-        /// check is skipped.</summary>
+        /// <summary>False for a server-only command on a client, and for a cheat command while the
+        /// context has cheats off, unless the allowed check is skipped.</summary>
         public bool IsValid(Terminal context, bool skipAllowedCheck = false)
         {
-            if (skipAllowedCheck || !IsCheat) return true;
+            if (skipAllowedCheck) return true;
+            if (ServerOnly && ZNet.instance && !ZNet.instance.IsServer()) return false;
+            if (!IsCheat) return true;
             return context != null && context.IsCheatsEnabled();
         }
 
@@ -84,7 +86,7 @@ public partial class Terminal
 public partial class Console
 {
     public static Console instance;
-    private void Awake() { instance = this; }
+    private void Awake() { instance = this; InitTerminal(); }
     private void OnDestroy() { if (instance == this) instance = null; }
 }
 
