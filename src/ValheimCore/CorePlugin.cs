@@ -252,7 +252,7 @@ namespace AllaRio.ValheimCore
             // A new or vanished ZNet means a new session: admin rights, registered RPCs, settings
             // and the forced time of day are all reset so nothing carries over from the previous
             // world or server.
-            if (session != ZNet.instance)
+            if (!ReferenceEquals(session, ZNet.instance))
             {
                 RevokeAdmin();
                 CoreStorage.MaterialSelector.CloseCurrent();
