@@ -90,12 +90,16 @@ public partial class Console
 
 public partial class Chat
 {
-    public void Update() { }
+    /// <summary>Text the chat took from the keyboard (Input.inputString), each frame it updates.</summary>
+    public string m_typed = "";
+    public void Update() { m_typed += Input.inputString; }
 }
 
 public partial class Menu
 {
-    public void Update() { }
+    /// <summary>Whether the vanilla menu is open: Escape opens or closes it.</summary>
+    public bool m_open;
+    public void Update() { if (Input.GetKeyDown(KeyCode.Escape)) m_open = !m_open; }
 }
 
 public partial class Hud
