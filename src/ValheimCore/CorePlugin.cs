@@ -520,8 +520,8 @@ namespace AllaRio.ValheimCore
             if (!visible || !Player.m_localPlayer) return;
             Event current = Event.current;
             // Escape closes only the topmost Core window and records the frame so other escape
-            // handling can ignore the same press.
-            if (current.type == EventType.KeyDown && current.keyCode == KeyCode.Escape)
+            // handling can ignore the same press; a press Update already handled is not handled twice.
+            if (current.type == EventType.KeyDown && current.keyCode == KeyCode.Escape && CoreUiWindows.EscapeConsumedFrame != Time.frameCount)
             {
                 menuClosedFrame = Time.frameCount;
                 CoreUiWindows.CloseTop();
