@@ -382,7 +382,7 @@ namespace AllaRio.ValheimCore
                 // snapshot leaves the previous Settings, lease and time of day untouched instead
                 // of applying half of them.
                 if (Single.IsNaN(tod) || Single.IsInfinity(tod) || tod < -1f || tod > 1f || patch.Length > 128) return;
-                if (!CoreSettings.ValidSpeed(s.Built) || !CoreSettings.ValidSpeed(s.Dirt) || !CoreSettings.ValidSpeed(s.Stone) || !CoreSettings.ValidRate(s.TamingSpeed) || !CoreSettings.ValidRate(s.BirthSpeed) || !CoreSettings.ValidRate(s.GrowthSpeed) || !CoreSettings.ValidPercent(s.StarChance) || !CoreSettings.ValidProcessorCapacity(s.ProcessorCapacity) || s.UtilitySlots < 1 || s.UtilitySlots > 3 || s.ArrowSlotsActive < 1 || s.ArrowSlotsActive > 4 || s.ConsumableSlotsActive < 1 || s.ConsumableSlotsActive > 4 || !CoreSettings.ValidWorkshopRange(s.WorkshopRange) || !CoreSettings.ValidCopperGolemRange(s.CopperGolemRange) || !CoreSettings.ValidShieldRange(s.ShieldRange) || !CoreSettings.ValidPercent(s.ShieldOpacity) || !CoreSettings.ValidComfortRange(s.ComfortRange)) return;
+                if (!CoreSettings.ValidSpeed(s.Built) || !CoreSettings.ValidSpeed(s.Dirt) || !CoreSettings.ValidSpeed(s.Stone) || !CoreSettings.ValidRate(s.TamingSpeed) || !CoreSettings.ValidRate(s.BirthSpeed) || !CoreSettings.ValidRate(s.GrowthSpeed) || !CoreSettings.ValidPercent(s.StarChance) || !CoreSettings.ValidProcessorCapacity(s.ProcessorCapacity) || s.UtilitySlots < 1 || s.UtilitySlots > 3 || s.ArrowSlotsActive < 1 || s.ArrowSlotsActive > 4 || s.ConsumableSlotsActive < 1 || s.ConsumableSlotsActive > 4 || !CoreSettings.ValidWorkshopRange(s.WorkshopRange) || !CoreSettings.ValidCopperGolemRange(s.CopperGolemRange) || !CoreSettings.ValidShieldRange(s.ShieldRange) || !CoreSettings.ValidPercent(s.ShieldOpacity) || !CoreSettings.ValidComfortRange(s.ComfortRange) || !CoreStorage.StoragePolicy.ValidRange(storageRange, 150f) || !CoreStorage.StoragePolicy.ValidRange(craftRange, 200f) || !CoreStorage.StoragePolicy.ValidRange(buildRange, 200f)) return;
                 // wasSynced is true when this is the first snapshot since the session changed or
                 // since Ready lapsed, which forces the building ranges to be reapplied even if
                 // no range changed.
@@ -520,8 +520,8 @@ namespace AllaRio.ValheimCore
             if (!visible || !Player.m_localPlayer) return;
             Event current = Event.current;
             // Escape closes only the topmost Core window and records the frame so other escape
-            // handling can ignore the same press.
-            if (current.type == EventType.KeyDown && current.keyCode == KeyCode.Escape)
+            // handling can ignore the same press; a press Update already handled is not handled twice.
+            if (current.type == EventType.KeyDown && current.keyCode == KeyCode.Escape && CoreUiWindows.EscapeConsumedFrame != Time.frameCount)
             {
                 menuClosedFrame = Time.frameCount;
                 CoreUiWindows.CloseTop();
