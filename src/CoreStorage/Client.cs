@@ -10,12 +10,8 @@ public sealed class QuickStackInput : MonoBehaviour
 {
     private void Update()
     {
+        // The key itself is read once a frame by CorePlugin.Update (QuickStack.UpdateInput).
         QuickStack.Tick();
-        if (!QuickStack.Context) return;
-        if (!CoreInput.IsDown(StoragePolicy.ClientQuickStackKey.Value)) return;
-        // Deposits only on the frame the key goes down and while the context is set; Tick runs
-        // first every frame, even when no deposit happens.
-        QuickStack.Deposit(Player.m_localPlayer);
     }
 }
 
