@@ -236,6 +236,8 @@ public partial class PrivateArea
 {
     public ZNetView m_nview;
     public bool m_enabled;
+    /// <summary>How far, in metres, the ward covers.</summary>
+    public float m_radius = 10f;
     /// <summary>Player id and name of everyone the ward lets in.</summary>
     public List<KeyValuePair<long, string>> m_permitted = new List<KeyValuePair<long, string>>();
 
@@ -257,6 +259,14 @@ public partial class PrivateArea
     }
 
     public void RemovePermitted(long playerID) { m_permitted.RemoveAll(p => p.Key == playerID); }
+
+    /// <summary>False when an enabled ward whose radius covers the point does not permit the player.</summary>
+    internal static bool Allows(Vector3 point, long playerID)
+    {
+        foreach (var area in FindObjectsOfType<PrivateArea>())
+            if (area.m_enabled && Vector3.Distance(area.transform.position, point) <= area.m_radius && !area.m_permitted.Exists(p => p.Key == playerID)) return false;
+        return true;
+    }
 }
 
 public partial class Heightmap

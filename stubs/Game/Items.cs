@@ -864,12 +864,19 @@ public partial class Container
         m_inUse = inUse;
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
     }
-    /// <summary>Every player may open it (no privacy here).</summary>
-    public bool CheckAccess(long playerID) => true;
+    /// <summary>Whether the player may open it: the wards covering it decide.</summary>
+    public bool CheckAccess(long playerID) => PrivateArea.Allows(transform.position, playerID);
     /// <summary>Reloads from the network object: succeeds while the view is valid.</summary>
     public bool Load() => m_nview && m_nview.IsValid();
-    /// <summary>Asks to stack into this container; the answer comes back through RPC_StackResponse (granted while the view is valid).</summary>
-    public void StackAll() => RPC_StackResponse(0L, m_nview && m_nview.IsValid());
+    /// <summary>Ownership requests StackAll has sent to another peer; the host answers one through
+    /// RPC_StackResponse (granted or refused, handing over the ZDO's owner as it likes) or leaves it unanswered.</summary>
+    public int m_stackRequests;
+    /// <summary>Asks to stack into this container: answered at once (granted) when this peer owns it, else sent to the owner.</summary>
+    public void StackAll()
+    {
+        if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) RPC_StackResponse(0L, true);
+        else m_stackRequests++;
+    }
     /// <summary>When granted, moves the local player's unequipped items that this container already holds into it.</summary>
     public void RPC_StackResponse(long sender, bool granted)
     {
