@@ -504,7 +504,7 @@ namespace AllaRio.ValheimCore
             // Opening the menu copies the current movement settings into the draft and discards
             // unapplied edits.
             if (value) { movementDirty = false; CopyMovement(); CoreUiWindows.Open(this, () => SetVisible(false)); }
-            else CoreUiWindows.CloseRegistration(this);
+            else { companionKeyListening = false; CoreUiWindows.CloseRegistration(this); }
         }
         private void CopyMovement() { draftBuilt = Settings.Built; draftDirt = Settings.Dirt; draftStone = Settings.Stone; }
 
