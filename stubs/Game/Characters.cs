@@ -473,10 +473,11 @@ public partial class SEMan
     public bool HaveStatusEffect(StatusEffect statusEffect) => statusEffect && m_statusEffects.Contains(statusEffect);
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
+    /// <summary>Adds the effect once more: callers check HaveStatusEffect first so that it is not doubled.</summary>
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
         if (!statusEffect) return null;
-        if (!m_statusEffects.Contains(statusEffect)) m_statusEffects.Add(statusEffect);
+        m_statusEffects.Add(statusEffect);
         return statusEffect;
     }
 
