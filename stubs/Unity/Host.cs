@@ -18,7 +18,8 @@ namespace StandIn
         /// <summary>Keys held from the next frame on, until released.</summary>
         public static void Hold(params KeyCode[] keys) { foreach (KeyCode k in keys) holding.Add(k); }
         public static void Release(params KeyCode[] keys) { foreach (KeyCode k in keys) holding.Remove(k); }
-        public static void ReleaseAll() { holding.Clear(); pressNext.Clear(); }
+        /// <summary>Lets go of every key and drops input not yet delivered.</summary>
+        public static void ReleaseAll() { holding.Clear(); pressNext.Clear(); queued.Clear(); GUI.Pending.Clear(); }
 
         /// <summary>Clicks the IMGUI button with this caption during the next frame.</summary>
         public static void Click(string caption) => Queue("Button", caption, true);

@@ -38,6 +38,7 @@ internal static class World
             UnityEngine.Object.Destroy(go);
         Player.m_localPlayer = null;
         Application.isBatchMode = false;
+        StandIn.Host.ReleaseAll();
     }
 
     /// <summary>The plug-in's patch classes that Harmony has installed.</summary>
