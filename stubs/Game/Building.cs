@@ -167,6 +167,24 @@ public partial class BuildUi
         m_tabButtons = m_tabButtons != null ? new List<Button>(m_tabButtons) : new List<Button>();
         m_shownPieces = new List<Piece>();
         if (!m_tabHandler) m_tabHandler = GetComponentInChildren<TabHandler>(true);
+        // A menu given no tab row gets a plain one: a button per piece list, labelled with its name.
+        if (m_tabContainer) return;
+        m_tabContainer = (RectTransform)new GameObject("Tabs", typeof(RectTransform)).transform;
+        m_tabContainer.SetParent(transform, false);
+        if (!m_tabHandler) m_tabHandler = m_tabContainer.gameObject.AddComponent<TabHandler>();
+        for (int i = 0; i < m_pieceLists.Count; i++)
+        {
+            int index = i;
+            var tab = new GameObject("Tab" + i, typeof(RectTransform), typeof(Image), typeof(Button));
+            tab.transform.SetParent(m_tabContainer, false);
+            var label = new GameObject("Text", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI));
+            label.transform.SetParent(tab.transform, false);
+            label.GetComponent<TMPro.TMP_Text>().text = m_pieceLists[i].DisplayName;
+            var button = tab.GetComponent<Button>();
+            button.onClick.AddListener(() => SelectPieceList(index, false));
+            m_tabButtons.Add(button);
+            m_tabHandler.m_tabs.Add(new TabHandler.Tab { m_button = button });
+        }
     }
 
     public void Update() { }

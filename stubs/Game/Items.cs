@@ -535,9 +535,10 @@ public partial class InventoryGui
         if (!m_containerGrid) m_containerGrid = Grid("ContainerGrid", m_container);
         if (!m_takeAllButton) m_takeAllButton = MakeButton("TakeAll", m_container, OnTakeAll);
         if (!m_crafting) m_crafting = Panel("Crafting", root);
-        Transform list = m_crafting.Find("RecipeList") ?? Panel("RecipeList", m_crafting);
-        Transform recipes = list.Find("Recipes") ?? Panel("Recipes", list);
-        if (!m_recipeListRoot) m_recipeListRoot = Panel("ListRoot", recipes);
+        // The list's frame (RecipeList > Recipes) is built with the list root; a host that gives its
+        // own list root keeps its own frame.
+        Transform list = m_crafting.Find("RecipeList") ?? (m_recipeListRoot ? m_crafting : Panel("RecipeList", m_crafting));
+        if (!m_recipeListRoot) m_recipeListRoot = Panel("ListRoot", list.Find("Recipes") ?? Panel("Recipes", list));
         if (!m_recipeListScroll)
         {
             var bar = new GameObject("RecipeScroll", typeof(RectTransform), typeof(Image), typeof(Scrollbar));
@@ -575,6 +576,9 @@ public partial class InventoryGui
             m_recipeElementPrefab.transform.SetParent(templates.transform, false);
             new GameObject("icon", typeof(RectTransform), typeof(Image)).transform.SetParent(m_recipeElementPrefab.transform, false);
             Label("name", m_recipeElementPrefab.transform);
+            var tooltip = new GameObject("Tooltip", typeof(RectTransform));
+            tooltip.transform.SetParent(templates.transform, false);
+            m_recipeElementPrefab.AddComponent<UITooltip>().m_tooltipPrefab = tooltip;
         }
         m_playerGrid.m_onSelected = OnSelectedItem;
         m_containerGrid.m_onSelected = OnSelectedItem;
