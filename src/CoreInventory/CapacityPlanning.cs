@@ -14,7 +14,9 @@ namespace AllaRio.CoreInventory {
     public sealed class CapacityPlan {
         private readonly Cell[,] cells;
         public CapacityPlan(Inventory inventory) {
-            cells = new Cell[inventory.GetWidth(), inventory.GetHeight()];
+            // The equipment rows below the player's visible rows are no room for other items.
+            int rows = AllaRio.CoreEquipment.EquipmentModule.VisibleRows(inventory);
+            cells = new Cell[inventory.GetWidth(), rows >= 0 ? rows : inventory.GetHeight()];
             foreach (var item in inventory.GetAllItems()) {
                 // Items outside the grid are left out of the plan, so their slots count as empty.
                 if (item.m_gridPos.x >= 0 && item.m_gridPos.y >= 0 && item.m_gridPos.x < cells.GetLength(0) && item.m_gridPos.y < cells.GetLength(1)) {
