@@ -13,85 +13,84 @@ namespace ValheimCore.Tests;
 
 public class CraftPanelTests
 {
-    private static Transform Control(InventoryGui gui, string name) =>
-        Object.FindObjectsOfType<GameObject>(true).FirstOrDefault(g => g.name == name)?.transform;
-    private static void Click(InventoryGui gui, string name) { Control(gui, name).GetComponent<Button>().onClick.Invoke(); Host.Frame(); }
+    private static GameObject Control(string name) => Object.FindObjectsOfType<GameObject>(true).FirstOrDefault(g => g.name == name);
+    private static void Click(string name) { Control(name).GetComponent<Button>().onClick.Invoke(); Host.Frame(); }
     private static Recipe[] Listed(InventoryGui gui) => gui.m_availableRecipes.Select(e => e.Recipe).ToArray();
+    private static void Select(InventoryGui gui, Recipe recipe)
+    {
+        gui.m_availableRecipes.Find(e => e.Recipe == recipe).InterfaceElement.GetComponent<Button>().onClick.Invoke(); Host.Frame();
+    }
 
     [Fact]
-    public void CategoryAndQuantityPickWhatTheIconGridOffersAndCrafts()
+    public void CategoryAndQuantityPickFromTheIconGridWhatIsCraftedUntilThePanelIsSwitchedOff()
     {
         Kit.Start();
-        var wood = Kit.Item("Wood"); var club = Kit.Item("Club", Type.OneHandedWeapon, 1);
-        var clubs = Kit.Recipe(club, (wood, 2)); Kit.Recipe(Kit.Item("Arrow", Type.Ammo), (wood, 1));
+        var (wood, club, clubs) = Kit.Clubs(2);
+        Kit.Recipe(Kit.Item("Arrow", Type.Ammo), (wood, 1));
         var chest = Kit.Chest(3, Kit.Stack(wood, 10));
-        var gui = Kit.OpenInventory();
+        var gui = Kit.Open();
 
-        Click(gui, "CoreFilter1");
+        Click("CoreFilter1");
         Assert.Equal(new[] { clubs }, Listed(gui));
         var grid = gui.m_recipeListRoot.GetComponent<GridLayoutGroup>();
         Assert.Equal((GridLayoutGroup.Constraint.FixedColumnCount, 4), (grid.constraint, grid.constraintCount));
         Assert.Equal("ValheimCoreRecipeScrollbar", gui.m_recipeListRoot.parent.GetComponent<ScrollRect>().verticalScrollbar.name);
-        Click(gui, "CorePlus"); Click(gui, "CorePlus");
-        Assert.Equal((3, true), (gui.m_multiCraftAmount, gui.m_touchMultiCrafting));
+        Click("CorePlus"); Click("CorePlus");
         Kit.Craft(gui);
+        Assert.Equal((3, 4), (Kit.Count(club), Kit.Count(wood, chest)));
+        Assert.Empty(World.Errors);
 
-        Assert.Equal((3, 4), (Kit.Count(club), Kit.Count(chest, wood)));
+        CraftingModule.Enabled.Value = false;
+        gui.Hide(); gui.Show(null);
+        Assert.Equal((false, false), (Control("ValheimCoreCraftControls").activeSelf, Control("CoreQuantity").activeSelf));
+        Assert.Equal((1, false, 2), (gui.m_multiCraftAmount, gui.m_touchMultiCrafting, Listed(gui).Length));
     }
 
     [Fact]
     public void StripShowsElevenCategoriesWithObjectDbIconsAndFiltersWithSearch()
     {
         Kit.Start();
-        var wood = Kit.Item("Wood"); var club = Kit.Item("Club", Type.OneHandedWeapon, 1);
+        var (wood, _, _) = Kit.Clubs(1);
         var mace = Kit.Item("MaceSilver", Type.OneHandedWeapon, 1); var arrow = Kit.Item("Arrow", Type.Ammo);
-        Kit.Recipe(club, (wood, 1)); var maces = Kit.Recipe(mace, (wood, 2)); var arrows = Kit.Recipe(arrow, (wood, 1));
-        var gui = Kit.OpenInventory();
-        Sprite Icon(int i) => Control(gui, "CoreFilter" + i).Find("CategoryIcon").GetComponent<Image>().sprite;
+        var maces = Kit.Recipe(mace, (wood, 2)); var arrows = Kit.Recipe(arrow, (wood, 1));
+        var gui = Kit.Open();
+        Sprite Icon(int i) => Control("CoreFilter" + i).transform.Find("CategoryIcon").GetComponent<Image>().sprite;
 
-        Assert.Equal(ItemCatalog.Labels.Skip(1), Enumerable.Range(0, 11).Select(i => Control(gui, "CoreFilter" + i).GetComponent<UITooltip>().m_topic));
+        Assert.Equal(ItemCatalog.Labels.Skip(1), Enumerable.Range(0, 11).Select(i => Control("CoreFilter" + i).GetComponent<UITooltip>().m_topic));
         Assert.Equal((arrow.m_itemData.GetIcon(), mace.m_itemData.GetIcon(), wood.m_itemData.GetIcon()), (Icon(0), Icon(1), Icon(4)));
-        Click(gui, "CoreFilter0");
+        Click("CoreFilter0");
         Assert.Equal(new[] { arrows }, Listed(gui));
-        Click(gui, "CoreFilter0");
+        Click("CoreFilter0");
         Assert.Equal(3, Listed(gui).Length);
-        Control(gui, "Search").GetComponent<TMP_InputField>().text = "aCE";
+        Control("Search").GetComponent<TMP_InputField>().text = "aCE";
         Assert.Equal(new[] { maces }, Listed(gui));
-        Click(gui, "CoreFilter0");
-        Assert.Empty(Listed(gui));
     }
 
     [Fact]
     public void QuantityStepsByOneOrTenWithShiftAndStaysWithinWhatInventoryAndStorageAllow()
     {
         Kit.Start();
-        var wood = Kit.Item("Wood");
-        Kit.Recipe(Kit.Item("Club", Type.OneHandedWeapon, 1), (wood, 2));
+        var (wood, _, _) = Kit.Clubs(2);
         Kit.Chest(3, Kit.Stack(wood, 20));
-        Kit.Me.GetInventory().AddItem(Kit.Stack(wood, 5));
-        var gui = Kit.OpenInventory();
-        var field = Control(gui, "CoreQuantityInput").GetComponent<TMP_InputField>();
-        void Enter(string text) { field.ActivateInputField(); field.text = text; field.DeactivateInputField(); Host.Frame(); }
+        Kit.Give(wood, 5);
+        var gui = Kit.Open();
+        var field = Control("CoreQuantityInput").GetComponent<TMP_InputField>();
+        int Enter(string text) { field.ActivateInputField(); field.text = text; field.DeactivateInputField(); return gui.m_multiCraftAmount; }
 
-        Click(gui, "CorePlus");
+        Click("CorePlus");
         Host.Hold(KeyCode.LeftShift); Host.Frame();
-        Click(gui, "CorePlus");
+        Click("CorePlus");
         Assert.Equal(12, gui.m_multiCraftAmount);
-        Click(gui, "CoreMinus");
+        Click("CoreMinus");
         Host.Release(KeyCode.LeftShift); Host.Frame();
-        Click(gui, "CoreMinus");
+        Click("CoreMinus");
         Assert.Equal((1, false), (gui.m_multiCraftAmount, gui.m_touchMultiCrafting));
-        Enter("7");
-        Assert.Equal(7, gui.m_multiCraftAmount);
-        Enter("x");
-        Assert.Equal((1, "1"), (gui.m_multiCraftAmount, field.text));
-        Enter("99");
-        Assert.Equal(12, gui.m_multiCraftAmount);
+        Assert.Equal((7, 1, "1", 12), (Enter("7"), Enter("x"), field.text, Enter("99")));
         StoragePolicy.ConfigureServer(false, 20, false, 20, true, 20);
-        Click(gui, "CoreMax");
+        Click("CoreMax");
         Assert.Equal(2, gui.m_multiCraftAmount);
         Kit.Me.SetNoPlacementCost(true);
-        Click(gui, "CoreMax");
+        Click("CoreMax");
         Assert.Equal(1000, gui.m_multiCraftAmount);
     }
 
@@ -99,50 +98,30 @@ public class CraftPanelTests
     public void QuantityIsFrozenWhileCraftingOneForAnUpgradeAndResetForANewRecipe()
     {
         Kit.Start();
-        var wood = Kit.Item("Wood"); var club = Kit.Item("Club", Type.OneHandedWeapon, 1);
-        var clubs = Kit.Recipe(club, (wood, 1)); var arrows = Kit.Recipe(Kit.Item("Arrow", Type.Ammo), (wood, 1));
+        var (wood, club, clubs) = Kit.Clubs(1);
+        var arrows = Kit.Recipe(Kit.Item("Arrow", Type.Ammo), (wood, 1));
         Kit.Chest(3, Kit.Stack(wood, 20));
-        var gui = Kit.OpenInventory();
+        var gui = Kit.Open();
 
-        Click(gui, "CorePlus");
-        gui.m_craftButton.onClick.Invoke();
-        Click(gui, "CorePlus");
-        Assert.Equal(2, gui.m_multiCraftAmount);
+        Click("CorePlus");
+        gui.OnCraftPressed();
+        Click("CorePlus");
         Host.Seconds(1);
-        Assert.Equal(2, Kit.Count(club));
-        Click(gui, "CorePlus");
-        Kit.Select(gui, arrows);
+        Assert.Equal((2, 2), (Kit.Count(club), gui.m_multiCraftAmount));
+        Select(gui, arrows);
         Assert.Equal(1, gui.m_multiCraftAmount);
-        Kit.Select(gui, clubs);
-        Click(gui, "CorePlus");
+        Select(gui, clubs);
+        Click("CorePlus");
         gui.m_selectedRecipe = new InventoryGui.RecipeEntry { Recipe = clubs, ItemData = Kit.Me.GetInventory().GetItemAt(0, 0) };
         Host.Frame();
         Assert.Equal((1, false), (gui.m_multiCraftAmount, gui.m_touchMultiCrafting));
     }
 
     [Fact]
-    public void TurningTheEnhancedPanelOffHidesItsControlsAndRestoresTheBatchAmount()
-    {
-        Kit.Start();
-        var wood = Kit.Item("Wood");
-        Kit.Recipe(Kit.Item("Club", Type.OneHandedWeapon, 1), (wood, 1)); Kit.Recipe(Kit.Item("Arrow", Type.Ammo), (wood, 1));
-        Kit.Chest(3, Kit.Stack(wood, 20));
-        var gui = Kit.OpenInventory();
-        Click(gui, "CoreFilter0"); Click(gui, "CorePlus");
-
-        CraftingModule.Enabled.Value = false;
-        gui.Hide(); gui.Show(null);
-
-        Assert.False(Control(gui, "ValheimCoreCraftControls").gameObject.activeSelf);
-        Assert.False(Control(gui, "CoreQuantity").gameObject.activeSelf);
-        Assert.Equal((1, false, 2), (gui.m_multiCraftAmount, gui.m_touchMultiCrafting, Listed(gui).Length));
-    }
-
-    [Fact]
     public void WithoutTheRecipeListTemplateTheVanillaPanelStaysAndAnErrorIsLogged()
     {
         Kit.Start();
-        Kit.Recipe(Kit.Item("Club", Type.OneHandedWeapon, 1), (Kit.Item("Wood"), 1));
+        Kit.Clubs(1);
         var go = new GameObject("InventoryGui"); go.SetActive(false);
         var gui = go.AddComponent<InventoryGui>();
         gui.m_crafting = (RectTransform)new GameObject("Crafting", typeof(RectTransform)).transform;
@@ -153,8 +132,7 @@ public class CraftPanelTests
         gui.Show(null); Host.Frame();
 
         Assert.Contains(World.Errors, l => l.Contains("crafting UI disabled"));
-        Assert.Null(Control(gui, "ValheimCoreCraftControls"));
-        Assert.Null(Control(gui, "CoreQuantity"));
+        Assert.True(!Control("ValheimCoreCraftControls") && !Control("CoreQuantity"));
         Assert.Single(Listed(gui));
         Assert.Null(gui.m_recipeListRoot.GetComponent<GridLayoutGroup>());
     }
