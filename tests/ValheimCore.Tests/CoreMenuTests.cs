@@ -1,10 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using AllaRio.CoreStorage;
 using AllaRio.ValheimCore;
-using BepInEx;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -16,22 +13,7 @@ namespace ValheimCore.Tests;
 /// switched as the game does (a new ZNet), peers connected, rpc bytes built and read.</summary>
 internal static class CoreSession
 {
-    public static void Start(string config = null, bool batch = false, bool keepConfig = false, Action before = null)
-    {
-        string dir = Paths.ConfigPath;
-        World.Stop();
-        Host.Echo = false; Application.isBatchMode = batch;
-        Paths.ConfigPath = keepConfig ? dir : Path.Combine(Path.GetTempPath(), "valheimcore-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Paths.ConfigPath);
-        if (config != null) File.WriteAllText(World.ConfigFile, config);
-        // StoragePolicy binds its server entries once per process; each start here stands for a new process.
-        typeof(StoragePolicy).GetField("sync", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        before?.Invoke();
-        new GameObject("ZNet").AddComponent<ZNet>();
-        if (!batch) Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
-        new GameObject("BepInEx_Manager").AddComponent<CorePlugin>();
-        Host.Frame();
-    }
+    public static void Start(string config = null, bool batch = false, bool keepConfig = false, Action before = null) => World.Start(batch, config, keepConfig, before);
 
     /// <summary>A new session: a listen host, or a client (returns its server rpc).</summary>
     public static ZRpc NewSession(bool server)

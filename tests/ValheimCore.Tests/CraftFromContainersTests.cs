@@ -20,7 +20,6 @@ internal static class Kit
         World.Start();
         db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
         new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
-        StoragePolicy.ConfigureServer(false, 20, true, 20, true, 20);
     }
     public static ItemDrop Item(string name, Type type = Type.Material, int maxStack = 50)
     {

@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using AllaRio.ValheimCore;
-using BepInEx;
 using HarmonyLib;
 using StandIn;
 using UnityEngine;
@@ -100,19 +98,7 @@ public class SurfaceMovementTests
 /// <summary>A listen host whose config file holds the server values before its session starts.</summary>
 internal static class ServerConfigHost
 {
-    public static void Start(string config)
-    {
-        World.Stop();
-        Host.Echo = false;
-        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "valheimcore-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Paths.ConfigPath);
-        File.WriteAllText(World.ConfigFile, config);
-        UnityEngine.Debug.Lines.Clear();
-        new GameObject("ZNet").AddComponent<ZNet>();
-        Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
-        new GameObject("BepInEx_Manager").AddComponent<CorePlugin>();
-        Host.Frame();
-    }
+    public static void Start(string config) => World.Start(config: config);
 
     /// <summary>Runs the action while the game method throws after the plug-in's prefixes.</summary>
     public static void WhileThrowing(Type type, string method, Action action)

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using AllaRio.CoreStorage;
 using AllaRio.ValheimCore;
 using BepInEx;
 using HarmonyLib;
@@ -18,14 +20,21 @@ internal static class World
     public static string ConfigFile => Path.Combine(Paths.ConfigPath, CorePlugin.Id + ".cfg");
 
     /// <summary>Ends any previous world, then starts a listen host (or a dedicated server in batch
-    /// mode) with a local player, and adds the plug-in as BepInEx does.</summary>
-    public static void Start(bool batchMode = false)
+    /// mode) with a local player, and adds the plug-in as BepInEx does: on a new config folder (or
+    /// the previous one), from the given config file text, after the given objects are made.</summary>
+    public static void Start(bool batchMode = false, string config = null, bool keepConfig = false, Action before = null)
     {
+        string previous = Paths.ConfigPath;
         Stop();
         StandIn.Host.Echo = false;
         Application.isBatchMode = batchMode;
-        Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "valheimcore-tests", Guid.NewGuid().ToString("N"));
+        Paths.ConfigPath = keepConfig ? previous : Path.Combine(Path.GetTempPath(), "valheimcore-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Paths.ConfigPath);
+        if (config != null) File.WriteAllText(ConfigFile, config);
         UnityEngine.Debug.Lines.Clear();
+        // StoragePolicy binds its server entries once per process; each start here stands for a new process.
+        typeof(StoragePolicy).GetField("sync", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        before?.Invoke();
         new GameObject("ZNet").AddComponent<ZNet>();
         if (!batchMode) Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
         new GameObject("BepInEx_Manager").AddComponent<CorePlugin>();
