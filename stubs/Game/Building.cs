@@ -73,10 +73,8 @@ internal static class StationStandIn
 
     internal static string PrefabName(ItemDrop.ItemData item) => item.m_dropPrefab ? item.m_dropPrefab.name : item.m_shared.m_name;
 
-    // The inventory's own change notification, found by name as the plug-in itself does.
-    private static readonly MethodInfo changed = typeof(Inventory).GetMethod("Changed",
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-    private static void Changed(Inventory inventory) => changed?.Invoke(inventory, null);
+    // The inventory's own change notification.
+    private static void Changed(Inventory inventory) => inventory.Changed();
 }
 
 // ---- Pieces and the build menu ----

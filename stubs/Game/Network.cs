@@ -246,15 +246,7 @@ public partial class ZDO
     public ZDO() { m_owner = ZNet.LocalUID; m_uid = new ZDOID(m_owner, nextId++); }
 
     /// <summary>A stable hash of a value name (the same in every run).</summary>
-    public static int Hash(string name)
-    {
-        unchecked
-        {
-            int h = (int)2166136261;
-            foreach (char c in name ?? "") h = (h ^ c) * 16777619;
-            return h;
-        }
-    }
+    public static int Hash(string name) => (name ?? "").GetStableHashCode();
 
     public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0;
