@@ -12,7 +12,7 @@ internal static class AdminWorld
 {
     public static void Start(bool batchMode = false)
     {
-        Terminal.m_cheat = Player.m_debugMode = false; Host.ReleaseAll();
+        Terminal.m_cheat = Player.m_debugMode = false;
         World.Start(batchMode);
         new GameObject("Console").AddComponent<Console>();
         new GameObject("ZNetScene").AddComponent<ZNetScene>();

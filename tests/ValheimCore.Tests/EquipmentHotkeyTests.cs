@@ -126,7 +126,6 @@ internal static class Outfit
 {
     public static void Start()
     {
-        Host.ReleaseAll();
         World.Start();
         new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
         new GameObject("InventoryGui").AddComponent<InventoryGui>();
