@@ -57,7 +57,7 @@ namespace AllaRio.CoreEquipment
         /// directPickup is the equipment slot chosen for the pickup in progress, or -1 when the
         /// pickup should not be redirected.
         /// </summary>
-        [ThreadStatic] static int directPickup;
+        static int directPickup = -1;
         internal struct EquipState { internal ItemDrop.ItemData Item; internal Vector2i From; internal int Target; internal bool Tracked, CustomUtility; }
         static readonly Dictionary<ItemDrop.ItemData, int> pendingEquipTargets = new Dictionary<ItemDrop.ItemData, int>();
         static readonly Dictionary<ItemDrop.ItemData, Vector2i> pendingUnequipTargets = new Dictionary<ItemDrop.ItemData, Vector2i>();

@@ -78,17 +78,20 @@ public class HammerDismantleTests
     public void OverflowFallsAtThePlayersFeetAndCheatedMaterialsStayMarked()
     {
         var (player, wood) = Dismantle.World();
-        player.m_inventory = new Inventory("Inventory", null, 2, 1);
+        // The player's own grid, one base cell free: the equipment rows under it are no room.
+        for (int n = 0; n < 31; n++)
+            player.GetInventory().AddItem(new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "Stone", m_maxStackSize = 1 } }, new Vector2i(n % 8, n / 8));
         player.transform.position = new Vector3(3f, 0f, 4f);
-        var piece = Dismantle.Wall(wood, 120);
+        var piece = Dismantle.Wall(wood, 80);
         piece.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_cheated, 2);
         player.RemovePiece();
-        Assert.Equal(new[] { 50, 50 }, Dismantle.Stacks(player));
-        Assert.All(player.GetInventory().GetAllItems(), item => Assert.True(item.m_cheated));
+        Host.Frame();
+        var refunded = Assert.Single(player.GetInventory().GetAllItems(), i => i.m_shared.m_name == "$item_wood");
+        Assert.Equal((50, true, new Vector2i(7, 3)), (refunded.m_stack, refunded.m_cheated, refunded.m_gridPos));
         var drop = Assert.Single(Dismantle.Drops());
-        Assert.Equal((20, true), (drop.m_itemData.m_stack, drop.m_itemData.m_cheated));
+        Assert.Equal((30, true), (drop.m_itemData.m_stack, drop.m_itemData.m_cheated));
         Assert.Equal(new Vector3(3f, 0.25f, 4f), drop.transform.position);
-        Assert.Equal("Matériaux récupérés : 100 — au sol : 20", player.m_messages.Last());
+        Assert.Equal("Matériaux récupérés : 50 — au sol : 30", player.m_messages.Last());
     }
 
     [Theory]
