@@ -466,7 +466,7 @@ namespace AllaRio.CoreEquipment
             Player p = h as Player;
             // Only the local player is tracked. Calls made while this module is moving items
             // itself pass straight through.
-            if (p == null || p != Player.m_localPlayer || nativeTransfer || reconciling) return true;
+            if (p == null || p != Player.m_localPlayer || nativeTransfer || reconciling || restoring) return true;
             Ensure(p); state.Tracked = true; equipDepth++;
             int preferred;
             // A slot requested earlier through QueueNativeEquip wins if it is still valid.

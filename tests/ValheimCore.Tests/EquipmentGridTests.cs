@@ -206,6 +206,29 @@ public class EquipmentGridTests
         Assert.Equal("Stone", Inv.GetItemAt(0, 0)?.m_shared.m_name);
     }
 
+    [Fact]
+    public void LoadingWearsTheSavedArmourInItsSlotsUnderTheSavedBaseRows()
+    {
+        Gear.Start();
+        P.SetInventorySize(5);
+        P.EquipItem(Gear.Add("Helmet", Type.Helmet, 0, 0));
+        P.EquipItem(Gear.Add("Chest", Type.Chest, 1, 0));
+        for (int n = 0; n < 40; n++) if (Inv.GetItemAt(n % 8, n / 8) == null) Gear.Add("Stone", Type.Material, n % 8, n / 8);
+        var profile = new PlayerProfile();
+        profile.SavePlayerData(P);
+
+        Gear.Start();   // a new session
+        Gear.Prefab("Helmet", Type.Helmet); Gear.Prefab("Chest", Type.Chest); Gear.Prefab("Stone", Type.Material);
+        profile.LoadPlayerData(P);
+        Host();
+
+        Assert.Equal(5 + 2, Inv.GetHeight());
+        Assert.Equal(new Vector2i(0, 5), P.m_helmetItem?.m_gridPos);
+        Assert.Equal(new Vector2i(0, 6), P.m_chestItem?.m_gridPos);
+        Assert.Equal(42, Inv.NrOfItems());
+        Assert.DoesNotContain("Inventaire plein", P.m_messages);
+    }
+
     private static void Host() => StandIn.Host.Frame();
 }
 
