@@ -615,7 +615,7 @@ namespace AllaRio.CoreEquipment
         }
 
         internal static IEnumerable<ItemDrop.ItemData> ExtraUtilities()
-        { foreach(int n in new[]{9,13}){ ItemDrop.ItemData i=Item(n); if(i!=null && i.m_equipped) yield return i; } }
+        { foreach(int n in new[]{9,13}){ ItemDrop.ItemData i=Item(n); if(i!=null && i.m_equipped && i!=NativeUtility(owner)) yield return i; } }
 
         static void EnforceSlots()
         { for (int n = 0; n < 16; n++) if (!Unlocked(n) && Item(n) != null) Evict(n); }

@@ -39,6 +39,21 @@ public class EquipmentUtilityGraveTests
     }
 
     [Fact]
+    public void ALoneUtilityWornNativelyInSlot9CountsOnce()
+    {
+        Gear.Start();
+        Gear.Server("UtilitySlots", 2);
+        var belt = Gear.Add("Belt", Type.Utility, 0, 0);
+        belt.m_shared.m_movementModifier = -0.05f;
+        Gear.Drag(belt, 1, 5);   // slot 9
+        Host.Frame();
+        P.EquipItem(Gear.Add("Hat", Type.Helmet, 1, 0));
+        P.UpdateModifiers();
+        Assert.Equal((belt, new Vector2i(1, 5)), (P.m_utilityItem, belt.m_gridPos));
+        Assert.Equal(-0.05f, P.m_equipmentModifierValues[Movement], 4);
+    }
+
+    [Fact]
     public void DeathTagsWornItemsAndTheScreensTakeAllWearsThemAgain()
     {
         Container grave = Die(wear: true);
