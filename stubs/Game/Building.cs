@@ -139,6 +139,15 @@ public partial interface IPieceList
     void GetAvailablePiecesWithTag(int tag, PieceTable table, IList<Piece> resultOut);
 }
 
+/// <summary>The build menu's own tab: every available piece of the table.</summary>
+public class PieceTableList : IPieceList
+{
+    public string DisplayName => "Misc";
+    public bool ShowTags => false; public bool CanCustomizeTags => false; public int TagCount => 0; public int TagSeparatorIndex => -1;
+    public string GetTagDisplayName(int index) => ""; public int GetTagIdByIndex(int index) => index; public void UpdateAvailableTags(PieceTable table) { }
+    public void GetAvailablePiecesWithTag(int tag, PieceTable table, IList<Piece> resultOut) { foreach (var piece in table.m_availablePieces) resultOut.Add(piece); }
+}
+
 public partial class TabHandler
 {
     public class Tab { public Button m_button; }
@@ -162,6 +171,8 @@ public partial class BuildUi
     public void Awake()
     {
         m_pieceLists = m_pieceLists != null ? new List<IPieceList>(m_pieceLists) : new List<IPieceList>();
+        // The game's menu always has its own piece list: with none from the host, one of the table's pieces.
+        if (m_pieceLists.Count == 0) m_pieceLists.Add(new PieceTableList());
         m_tabButtons = m_tabButtons != null ? new List<Button>(m_tabButtons) : new List<Button>();
         m_shownPieces = new List<Piece>();
         if (!m_tabHandler) m_tabHandler = GetComponentInChildren<TabHandler>(true);

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using StandIn;
 using TMPro;
@@ -12,16 +11,6 @@ public class BuildFromContainersTests
 {
     private const string Usage = "ValheimCore.BuildUsage.v1";
 
-    /// <summary>The hammer's own tab: every piece of the table; counts its refreshes.</summary>
-    private sealed class HammerTab : IPieceList
-    {
-        public int Refreshes;
-        public string DisplayName => "Misc";
-        public bool ShowTags => false; public bool CanCustomizeTags => false; public int TagCount => 0; public int TagSeparatorIndex => -1;
-        public string GetTagDisplayName(int index) => ""; public int GetTagIdByIndex(int index) => index; public void UpdateAvailableTags(PieceTable table) { }
-        public void GetAvailablePiecesWithTag(int tag, PieceTable table, IList<Piece> resultOut) { Refreshes++; foreach (var p in table.m_availablePieces) resultOut.Add(p); }
-    }
-
     private static Piece Piece(string name, params (ItemDrop, int)[] needs)
     {
         var piece = new GameObject(name).AddComponent<Piece>();
@@ -32,12 +21,11 @@ public class BuildFromContainersTests
     private static int Placed(Piece piece) => Object.FindObjectsOfType<Piece>().Count(p => p.m_name == piece.m_name) - 1;
     private static bool CanBuild(Piece piece) => Kit.Me.HaveRequirements(piece, Player.RequirementMode.CanBuild);
 
-    /// <summary>The hammer's build menu, shown, with the hammer's own tab first.</summary>
-    private static BuildUi Menu(HammerTab hammer, params Piece[] pieces)
+    /// <summary>The hammer's build menu, shown, with the game's own tab first.</summary>
+    private static BuildUi Menu(params Piece[] pieces)
     {
         var go = new GameObject("BuildHud"); go.SetActive(false);
         var ui = go.AddComponent<BuildUi>();
-        ui.m_pieceLists.Add(hammer);
         ui.m_pieceTable = go.AddComponent<PieceTable>();
         ui.m_pieceTable.m_availablePieces.AddRange(pieces);
         go.SetActive(true);
@@ -59,7 +47,7 @@ public class BuildFromContainersTests
         var wall = Piece("Wall", (wood, 10));
         var chest = Kit.Chest(3, Kit.Stack(wood, 9));
         Kit.Give(wood, 2);
-        var ui = Menu(new HammerTab(), wall, Piece("Floor", (stone, 4)), Piece("Bench", (wood, 4)));
+        var ui = Menu(wall, Piece("Floor", (stone, 4)), Piece("Bench", (wood, 4)));
 
         Assert.Equal("Misc,Can Build,Most Used", string.Join(",", ui.m_tabButtons.Select(b => b.GetComponentInChildren<TMP_Text>().text)));
         Assert.Equal("Bench,Wall", Tab(ui, "CoreCanBuild"));
@@ -96,12 +84,11 @@ public class BuildFromContainersTests
     {
         Kit.Start();
         var wood = Kit.Item("Wood");
-        var hammer = new HammerTab();
         Piece repair = Piece("Repair"), remove = Piece("Remove");
         repair.m_repairPiece = remove.m_removePiece = true;
         var chest = Kit.Chest(3);
         Kit.Me.m_customData[Usage] = "Chair=2;Wall=5;Bench=2;Repair=9;bad=x";
-        var ui = Menu(hammer, Piece("Wall", (wood, 1)), Piece("Bench", (wood, 1)), Piece("Chair", (wood, 5)), repair, remove);
+        var ui = Menu(Piece("Wall", (wood, 1)), Piece("Bench", (wood, 1)), Piece("Chair", (wood, 5)), repair, remove);
 
         Assert.Equal("Wall,Bench,Chair", Tab(ui, "CoreMostUsed"));
         Assert.Equal("", Tab(ui, "CoreCanBuild"));
@@ -110,11 +97,11 @@ public class BuildFromContainersTests
         Assert.Equal("Bench,Wall", Shown(ui));
         Kit.Me.SetNoPlacementCost(true);
         Assert.Equal("Bench,Chair,Wall", Tab(ui, "CoreCanBuild"));
-        Tab(ui, "Tab0");
-        int refreshes = hammer.Refreshes;
+        string misc = Tab(ui, "Tab0");
+        ui.m_pieceTable.m_availablePieces.Add(Piece("Door"));
         Kit.Give(wood, 1);
         Host.Frame();
-        Assert.Equal(refreshes, hammer.Refreshes);
+        Assert.Equal(misc, Shown(ui));
         Player.m_localPlayer = new GameObject("Other").AddComponent<Player>();
         Kit.Me.m_customData[Usage] = "Bench=1";
         Assert.Equal("Bench", Tab(ui, "CoreMostUsed"));
