@@ -107,7 +107,22 @@ public partial class Menu
 public partial class Hud
 {
     public static Hud instance;
-    private void Awake() { instance = this; }
+    /// <summary>Makes the hotbar: eight 64 px slots in a row at the top left, each with its "selected" frame.</summary>
+    private void Awake()
+    {
+        instance = this;
+        var bar = new GameObject("HotkeyBar", typeof(RectTransform), typeof(HotkeyBar)).transform;
+        bar.SetParent(transform, false);
+        for (int i = 0; i < 8; i++)
+        {
+            var slot = (RectTransform)new GameObject("slot" + i, typeof(RectTransform)).transform;
+            slot.SetParent(bar, false);
+            slot.sizeDelta = new Vector2(64f, 64f); slot.position = new Vector3(50f + 70f * i, Screen.height - 50f, 0f);
+            var selected = new GameObject("selected", typeof(RectTransform), typeof(Image));
+            selected.transform.SetParent(slot, false);
+            selected.GetComponent<Image>().sprite = Sprite.Create(new Texture2D(64, 64) { name = "selected" }, new Rect(0f, 0f, 64f, 64f), Vector2.zero);
+        }
+    }
     private void OnDestroy() { if (instance == this) instance = null; }
 }
 

@@ -5,7 +5,6 @@ using StandIn;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.UI;
 using Xunit;
 using Type = ItemDrop.ItemData.ItemType;
 
@@ -94,15 +93,7 @@ public class EquipmentHotkeyTests
         Outfit.Start();
         P.gameObject.AddComponent<ZNetView>();
         new GameObject("Game").AddComponent<Game>(); new GameObject("ZNetScene").AddComponent<ZNetScene>();
-        var bar = new GameObject("Hud", typeof(Hud), typeof(Canvas), typeof(HotkeyBar)).transform;
-        foreach (float x in new[] { 100f, 170f })   // two 64 px hotbar slots, 70 px apart
-        {
-            var slot = (RectTransform)new GameObject("slot", typeof(RectTransform)).transform;
-            slot.SetParent(bar); slot.sizeDelta = new Vector2(64f, 64f); slot.position = new Vector3(x, 200f, 0f);
-        }
-        var frame = new GameObject("selected", typeof(RectTransform), typeof(Image));
-        frame.transform.SetParent(bar.GetChild(0), false);
-        frame.GetComponent<Image>().sprite = Outfit.Icon("frame");
+        new GameObject("Hud").AddComponent<Hud>();   // the game's hotbar: 64 px slots, 70 px apart, from (18, 18) at the top left
         var arrows = Outfit.Add("Arrow", Type.Ammo, 2, 4, 20);
         Outfit.Add("Fire arrow", Type.Ammo, 2, 5, 7);   // slot 10
         Outfit.Add("Mead", Type.Consumable, 7, 4, 3);   // slot 7
@@ -111,8 +102,8 @@ public class EquipmentHotkeyTests
 
         Assert.Equal(new[]
         {
-            "Texture frame 68,914", "Texture Arrow 73,919", "Label 20 71,954",
-            "Texture Fire arrow 213,919", "Label 7 211,954", "Texture Mead 143,985", "Label 3 141,1020",
+            "Texture selected 18,84", "Texture Arrow 23,89", "Label 20 21,124",
+            "Texture Fire arrow 163,89", "Label 7 161,124", "Texture Mead 93,155", "Label 3 91,190",
         }, Host.Gui.Select(c => $"{c.Kind} {c.Text} {c.Rect.x:0},{c.Rect.y:0}"));
         InventoryGui.instance.Show(null); Host.Frame();
         Assert.Empty(Host.Gui);
