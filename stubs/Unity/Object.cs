@@ -288,6 +288,10 @@ namespace UnityEngine
         {
             Component clone = (Component)MemberwiseClone();
             clone.destroyed = false; clone.gameObject = target; Live.Add(clone);
+            // Only serialized data is copied: the original's run-time listeners stay with it.
+            for (Type t = clone.GetType(); t != null; t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.GetValue(clone) is Events.UnityEventBase e) f.SetValue(clone, Activator.CreateInstance(e.GetType()));
             if (clone is Behaviour b) b.ResetLifecycle();
             if (clone is MonoBehaviour mb) mb.coroutines = new List<Coroutine>();
             target.components.Add(clone);

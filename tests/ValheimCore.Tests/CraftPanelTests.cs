@@ -19,6 +19,7 @@ public class CraftPanelTests
     private static void Select(InventoryGui gui, Recipe recipe)
     {
         gui.m_availableRecipes.Find(e => e.Recipe == recipe).InterfaceElement.GetComponent<Button>().onClick.Invoke(); Host.Frame();
+        Assert.Same(recipe, gui.m_selectedRecipe.Recipe);
     }
 
     [Fact]
