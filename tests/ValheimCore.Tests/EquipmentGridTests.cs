@@ -213,7 +213,7 @@ public class EquipmentGridTests
         P.SetInventorySize(5);
         P.EquipItem(Gear.Add("Helmet", Type.Helmet, 0, 0));
         P.EquipItem(Gear.Add("Chest", Type.Chest, 1, 0));
-        for (int n = 0; n < 40; n++) if (Inv.GetItemAt(n % 8, n / 8) == null) Gear.Add("Stone", Type.Material, n % 8, n / 8);
+        Gear.FillBase(5);
         var profile = new PlayerProfile();
         profile.SavePlayerData(P);
 
@@ -275,11 +275,11 @@ internal static class Gear
         return item;
     }
 
-    /// <summary>Fills every free base cell with stones.</summary>
-    public static void FillBase()
+    /// <summary>Fills every free cell of the base rows with stones.</summary>
+    public static void FillBase(int rows = 4)
     {
         Inventory inv = Player.m_localPlayer.GetInventory();
-        for (int y = 0; y < 4; y++) for (int x = 0; x < 8; x++) if (inv.GetItemAt(x, y) == null) Add("Stone", Type.Material, x, y);
+        for (int y = 0; y < rows; y++) for (int x = 0; x < 8; x++) if (inv.GetItemAt(x, y) == null) Add("Stone", Type.Material, x, y);
     }
 
     /// <summary>Picks the item up on the player grid and drops it on cell (x, y), as two clicks do.</summary>

@@ -79,8 +79,7 @@ public class HammerDismantleTests
     {
         var (player, wood) = Dismantle.World();
         // The player's own grid, one base cell free: the equipment rows under it are no room.
-        for (int n = 0; n < 31; n++)
-            player.GetInventory().AddItem(new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "Stone", m_maxStackSize = 1 } }, new Vector2i(n % 8, n / 8));
+        for (int n = 0; n < 31; n++) Outfit.Add("Stone", ItemDrop.ItemData.ItemType.Material, n % 8, n / 8);
         player.transform.position = new Vector3(3f, 0f, 4f);
         var piece = Dismantle.Wall(wood, 80);
         piece.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_cheated, 2);
