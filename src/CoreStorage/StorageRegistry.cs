@@ -372,8 +372,9 @@ internal static class VanillaContainerSync
 
     internal static void Tick()
     {
-        // A new local player, or none, ends all pending work.
-        if (!player || player != Player.m_localPlayer) { Cancel(); return; }
+        // A new local player, or none, ends all pending work. A finished batch has released its
+        // player and is not cancelled, so its cooldowns and ignored responses stay.
+        if (!player || player != Player.m_localPlayer) { if (Busy) Cancel(); return; }
         if (QuickStack.IsRunning) return;
         if (waiting == null) { Continue(); return; }
         if (!waiting.Container || !waiting.View || !waiting.View.IsValid()) { Complete(false); return; }

@@ -135,6 +135,25 @@ public class CraftFromContainersTests
     }
 
     [Fact]
+    public void ARemoteChestThatNeverAnswersIsAskedAgainOnlyAfterItsCooldown()
+    {
+        Kit.Start();
+        var (wood, _, _) = Kit.Clubs(10);
+        var chest = Kit.Chest(3, Kit.Stack(wood, 10));
+        chest.GetComponent<ZNetView>().GetZDO().SetOwner(99);
+        var gui = Kit.Open();
+
+        gui.OnCraftPressed();
+        Host.Seconds(4f);
+        Assert.Equal((false, 2), (VanillaContainerSync.Busy, chest.m_stackRequests));
+        gui.OnCraftPressed();
+        Assert.Equal((false, 2), (VanillaContainerSync.Busy, chest.m_stackRequests));
+        Host.Seconds(4f);
+        gui.OnCraftPressed();
+        Assert.Equal((true, 3), (VanillaContainerSync.Busy, chest.m_stackRequests));
+    }
+
+    [Fact]
     public void SingleIngredientRecipeIsOfferedTheFirstStoredQualityThatCoversTheWholeAmount()
     {
         Kit.Start();
