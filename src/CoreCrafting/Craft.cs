@@ -258,9 +258,9 @@ public sealed class CraftControls : MonoBehaviour
         // The touch flag makes the game treat the craft as a batch without a held modifier key,
         // but only when more than one is asked for.
         TouchMulti(Gui) = Quantity > 1;
-        // Writing the text without notification avoids calling ParseQuantity again; the text only
-        // changes when the value does.
-        if (amount && lastQuantity != Quantity)
+        // Writing the text without notification avoids calling ParseQuantity again; the text is
+        // also rewritten when typed text was clamped to the value it already had.
+        if (amount && (lastQuantity != Quantity || amount.text != Quantity.ToString()))
         {
             amount.SetTextWithoutNotify(Quantity.ToString());
             lastQuantity = Quantity;
