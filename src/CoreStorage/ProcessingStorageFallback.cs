@@ -55,7 +55,7 @@ internal sealed class MaterialSelector:MonoBehaviour
       var icon=iconGo.GetComponent<Image>();icon.sprite=material.Item.m_itemData.GetIcon();icon.preserveAspect=true;icon.raycastTarget=false;
       var iconTransform=(RectTransform)iconGo.transform;iconTransform.anchorMin=Vector2.zero;iconTransform.anchorMax=Vector2.one;iconTransform.offsetMin=new(4,4);iconTransform.offsetMax=new(-4,-4);
       // The count overlays the bottom-right of the icon button.
-      var count=NativeUi.Text(b.transform,i.m_recipeName,material.Available.ToString(),new(46,18));count.alignment=TMPro.TextAlignmentOptions.Bottom|TMPro.TextAlignmentOptions.Right;NativeUi.Position(count,0,-16);
+      var count=NativeUi.Text(b.transform,i.m_recipeName,material.Available.ToString(),new(46,18));count.alignment=TMPro.TextAlignmentOptions.BottomRight;NativeUi.Position(count,0,-16);
       // A tooltip is added only when the recipe element prefab provides a tooltip template.
       if(tpl&&tpl.m_tooltipPrefab){var tip=b.gameObject.AddComponent<UITooltip>();tip.m_tooltipPrefab=tpl.m_tooltipPrefab;tip.m_topic=material.Name;}selector.choices.Add(b); }
     // The one-only mode commits on a click, so it has no amount field, step buttons or OK button.
