@@ -214,7 +214,9 @@ public sealed class CraftControls : MonoBehaviour
 
     private void ParseQuantity(string value)
     {
-        // Text that is not a number resets the amount to 1.
+        // Text that is not a number resets the amount to 1. The typed text is always written
+        // back, even when the clamped amount is the one already set.
+        lastQuantity = -1;
         SetQuantity(int.TryParse(value, out int parsed) ? parsed : 1);
     }
 
@@ -258,9 +260,9 @@ public sealed class CraftControls : MonoBehaviour
         // The touch flag makes the game treat the craft as a batch without a held modifier key,
         // but only when more than one is asked for.
         TouchMulti(Gui) = Quantity > 1;
-        // Writing the text without notification avoids calling ParseQuantity again; the text is
-        // also rewritten when typed text was clamped to the value it already had.
-        if (amount && (lastQuantity != Quantity || amount.text != Quantity.ToString()))
+        // Writing the text without notification avoids calling ParseQuantity again; the text only
+        // changes when the value does, or after it was typed.
+        if (amount && lastQuantity != Quantity)
         {
             amount.SetTextWithoutNotify(Quantity.ToString());
             lastQuantity = Quantity;
