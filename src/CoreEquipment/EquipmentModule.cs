@@ -36,10 +36,10 @@ namespace AllaRio.CoreEquipment
         static ConfigEntry<bool> minimized, compact;
         static ConfigEntry<Vector2> panelPosition;
         /// <summary>
-        /// consumed holds the frame number in which this module used input, and -1 means never. The
+        /// consumedFrame holds the frame number in which this module used input, and -1 means never. The
         /// last* fields start at -1 so the first Update always sees the limits as changed.
         /// </summary>
-        static int consumed = -1, baseRows = 4, lastUtility = -1, lastArrows = -1, lastConsumables = -1;
+        static int consumedFrame = -1, baseRows = 4, lastUtility = -1, lastArrows = -1, lastConsumables = -1;
         static bool slotsDirty = true;
         static bool restoring, layoutLogged, inventorySubscribed;
         static Player owner;
@@ -75,8 +75,8 @@ namespace AllaRio.CoreEquipment
         static readonly System.Action<Player, ItemDrop.ItemData> QueueUnequip =
             AccessTools.MethodDelegate<System.Action<Player, ItemDrop.ItemData>>(
                 AccessTools.Method(typeof(Player), "QueueUnequipAction"));
-        static readonly AccessTools.FieldRef<Player, System.Collections.Generic.List<Player.MinorActionData>> ActionQueue =
-            AccessTools.FieldRefAccess<Player, System.Collections.Generic.List<Player.MinorActionData>>("m_actionQueue");
+        static readonly AccessTools.FieldRef<Player, List<Player.MinorActionData>> ActionQueue =
+            AccessTools.FieldRefAccess<Player, List<Player.MinorActionData>>("m_actionQueue");
         static readonly System.Action<Inventory, bool, bool> Notify =
             AccessTools.MethodDelegate<System.Action<Inventory, bool, bool>>(
                 AccessTools.Method(typeof(Inventory), "Changed"));
@@ -99,7 +99,7 @@ namespace AllaRio.CoreEquipment
         static Canvas hudCanvas;
         static GUIStyle hudStackStyle;
 
-        public static bool InputConsumedThisFrame { get { return consumed == Time.frameCount; } }
+        public static bool InputConsumedThisFrame { get { return consumedFrame == Time.frameCount; } }
         public static bool BoundShortcutDown
         {
             get
@@ -176,12 +176,12 @@ namespace AllaRio.CoreEquipment
                     // pressed finishes the capture, with the modifiers held at that moment.
                     if (!Modifier(k) && Input.GetKeyDown(k))
                     {
-                        System.Collections.Generic.List<KeyCode> mods = new System.Collections.Generic.List<KeyCode>();
+                        List<KeyCode> mods = new List<KeyCode>();
                         foreach (KeyCode m in new[] { KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftShift, KeyCode.RightShift, KeyCode.LeftAlt, KeyCode.RightAlt })
                             if (Input.GetKey(m)) mods.Add(m);
                         // Marks this frame as consumed so the key that finished the rebind is not
                         // treated as a shortcut.
-                        listening.Value = new KeyboardShortcut(k, mods.ToArray()); listening = null; consumed = Time.frameCount; return;
+                        listening.Value = new KeyboardShortcut(k, mods.ToArray()); listening = null; consumedFrame = Time.frameCount; return;
                     }
                 }
             if (!owner) return;
@@ -209,7 +209,7 @@ namespace AllaRio.CoreEquipment
             for (int i = 0; i < 4 && n < 0; i++) if (Down(arrows[i])) n = 2 + i * 4;
             for (int i = 0; i < 4 && n < 0; i++) if (Down(quicks[i])) { n = 3 + i * 4; use = true; }
             if (n < 0 || InventoryAccess.Typing) return;
-            Activate(n, use); consumed = Time.frameCount;
+            Activate(n, use); consumedFrame = Time.frameCount;
         }
         static bool Modifier(KeyCode k) { return k == KeyCode.LeftControl || k == KeyCode.RightControl || k == KeyCode.LeftShift || k == KeyCode.RightShift || k == KeyCode.LeftAlt || k == KeyCode.RightAlt; }
 
@@ -339,9 +339,9 @@ namespace AllaRio.CoreEquipment
             hudFirst.GetWorldCorners(HudCorners);
             // Corner 0 is the bottom-left corner and corner 2 the top-right, so the rows start
             // just below the first hotbar slot.
-            Vector2 topLeft = RectTransformUtility.WorldToScreenPoint(camera, HudCorners[0]);
-            Vector2 bottomRight = RectTransformUtility.WorldToScreenPoint(camera, HudCorners[2]);
-            float size = Mathf.Min(Mathf.Abs(bottomRight.x - topLeft.x), Mathf.Abs(bottomRight.y - topLeft.y));
+            Vector2 bottomLeft = RectTransformUtility.WorldToScreenPoint(camera, HudCorners[0]);
+            Vector2 topRight = RectTransformUtility.WorldToScreenPoint(camera, HudCorners[2]);
+            float size = Mathf.Min(Mathf.Abs(topRight.x - bottomLeft.x), Mathf.Abs(topRight.y - bottomLeft.y));
             // A collapsed or off-screen slot gives a size of zero, so nothing is drawn.
             if (size < 1f) return;
             float step = size;
@@ -349,11 +349,11 @@ namespace AllaRio.CoreEquipment
                 step = Mathf.Abs(
                     RectTransformUtility.WorldToScreenPoint(camera, hudSecond.position).x -
                     RectTransformUtility.WorldToScreenPoint(camera, hudFirst.position).x);
-            float left = topLeft.x;
+            float left = bottomLeft.x;
             // Screen points count from the bottom, but GUI rectangles count from the top. The
             // 2-pixel gap separates the bar from the rows.
-            float top = Screen.height - topLeft.y + 2f;
-            ItemDrop.ItemData selectedAmmo = NativeAmmo((Humanoid)owner);
+            float top = Screen.height - bottomLeft.y + 2f;
+            ItemDrop.ItemData selectedAmmo = NativeAmmo(owner);
             for (int n = 0; n < 8; n++)
             {
                 Rect r = new Rect(left + (n % 4) * step, top + (n / 4) * (size + 2f), size, size);
@@ -440,7 +440,7 @@ namespace AllaRio.CoreEquipment
                         fallback = n;
                         if (Item(n) == null) return n;
                     }
-                    int existing = ExistingIndex(NativeAmmo((Humanoid)owner));
+                    int existing = ExistingIndex(NativeAmmo(owner));
                     return existing >= 0 ? existing : fallback;
                 }
             }

@@ -205,7 +205,7 @@ namespace AllaRio.CoreEquipment
         /// state.
         /// </summary>
         [HarmonyPrefix]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private static bool Prefix(Humanoid __instance, ItemDrop.ItemData item, ref bool __result, ref EquipmentModule.EquipState __state)
         {
             return EquipmentModule.BeforeEquip(__instance, item, ref __result, ref __state);
@@ -273,7 +273,7 @@ namespace AllaRio.CoreEquipment
         /// Status effects of the extra utility items are taken out of the equipment set before the
         /// game rebuilds it, then added back afterwards. This applies only to the local player.
         /// </summary>
-        private static readonly AccessTools.FieldRef<Humanoid, HashSet<StatusEffect>> E = AccessTools.FieldRefAccess<Humanoid, HashSet<StatusEffect>>("m_equipmentStatusEffects");
+        private static readonly AccessTools.FieldRef<Humanoid, HashSet<StatusEffect>> EquipmentStatusEffects = AccessTools.FieldRefAccess<Humanoid, HashSet<StatusEffect>>("m_equipmentStatusEffects");
         [HarmonyPrefix]
         private static void Prefix(Humanoid __instance)
         {
@@ -281,7 +281,7 @@ namespace AllaRio.CoreEquipment
             {
                 return;
             }
-            HashSet<StatusEffect> set = E(__instance);
+            HashSet<StatusEffect> set = EquipmentStatusEffects(__instance);
             foreach (ItemDrop.ItemData u in EquipmentModule.ExtraUtilities())
             {
                 if (u.m_shared.m_equipStatusEffect)
@@ -302,7 +302,7 @@ namespace AllaRio.CoreEquipment
             {
                 return;
             }
-            HashSet<StatusEffect> set = E(h);
+            HashSet<StatusEffect> set = EquipmentStatusEffects(h);
             SEMan man = h.GetSEMan();
             foreach (ItemDrop.ItemData u in EquipmentModule.ExtraUtilities())
             {
@@ -337,8 +337,8 @@ namespace AllaRio.CoreEquipment
     [HarmonyPatch(typeof(Player), nameof(Player.UpdateModifiers))]
     internal static class EqModifiers
     {
-        private static readonly System.Reflection.FieldInfo S = AccessTools.Field(typeof(Player), "s_equipmentModifierSourceFields");
-        private static readonly AccessTools.FieldRef<Player, float[]> V = AccessTools.FieldRefAccess<Player, float[]>("m_equipmentModifierValues");
+        private static readonly System.Reflection.FieldInfo ModifierSourceFields = AccessTools.Field(typeof(Player), "s_equipmentModifierSourceFields");
+        private static readonly AccessTools.FieldRef<Player, float[]> ModifierValues = AccessTools.FieldRefAccess<Player, float[]>("m_equipmentModifierValues");
         private static AccessTools.FieldRef<ItemDrop.ItemData.SharedData, float>[] getters;
 
         /// <summary>
@@ -348,7 +348,7 @@ namespace AllaRio.CoreEquipment
         /// </summary>
         private static bool Resolve()
         {
-            var fields = (System.Reflection.FieldInfo[])S.GetValue(null);
+            var fields = (System.Reflection.FieldInfo[])ModifierSourceFields.GetValue(null);
             if (fields == null)
             {
                 return false;
@@ -377,7 +377,7 @@ namespace AllaRio.CoreEquipment
             {
                 return;
             }
-            float[] values = V(__instance);
+            float[] values = ModifierValues(__instance);
             if (values == null)
             {
                 return;
@@ -543,21 +543,21 @@ namespace AllaRio.CoreEquipment
 
             // An instance id of 0 marks a missing first special element. A rebuilt grid gives a
             // new id, which invalidates the cached layout.
-            int first_special_element_id;
+            int firstSpecialId;
             if (first >= 0 && first < el.Count && el[first])
             {
-                first_special_element_id = el[first].GetInstanceID();
+                firstSpecialId = el[first].GetInstanceID();
             }
             else
             {
-                first_special_element_id = 0;
+                firstSpecialId = 0;
             }
-            int unlock_mask = 0;
+            int unlockMask = 0;
             for (int i = 0; i < 16; ++i)
             {
                 if (EquipmentModule.Unlocked(i))
                 {
-                    unlock_mask |= 1 << i;
+                    unlockMask |= 1 << i;
                 }
             }
 
@@ -572,8 +572,8 @@ namespace AllaRio.CoreEquipment
                 BaseRows = EquipmentModule.BaseRows,
                 Width = width,
                 Elements = el.Count,
-                FirstSpecial = first_special_element_id,
-                UnlockMask = unlock_mask,
+                FirstSpecial = firstSpecialId,
+                UnlockMask = unlockMask,
                 Step = grid.m_elementSpace,
                 Position = Base
             };
@@ -593,18 +593,17 @@ namespace AllaRio.CoreEquipment
             int rows = mini ? 0 : 4;
             float extraHeight = full ? 20f : 0f;
             float height = top + rows * s + (full ? extraHeight * 2f : pad),
-                width_local = full ? height : Mathf.Max(150f, columns * s + pad * 2f),
-                x0 = full ? (width_local - columns * s) / 2f : pad;
-            Vector2 exact = Base;
+                panelWidth = full ? height : Mathf.Max(150f, columns * s + pad * 2f),
+                x0 = full ? (panelWidth - columns * s) / 2f : pad;
             SyncBackground();
-            background.sizeDelta = new Vector2(width_local, height);
-            background.anchoredPosition = exact + new Vector2(width_local / 2f, -height / 2f);
-            Place(title, new Vector2(10f + (width_local - 70f) / 2f, -15f), new Vector2(width_local - 70f, 24f));
-            Place(compactButton, new Vector2(width_local - 43f, -15f), new Vector2(24f, 22f));
-            Place(minimizeButton, new Vector2(width_local - 16f, -15f), new Vector2(24f, 22f));
+            background.sizeDelta = new Vector2(panelWidth, height);
+            background.anchoredPosition = Base + new Vector2(panelWidth / 2f, -height / 2f);
+            Place(title, new Vector2(10f + (panelWidth - 70f) / 2f, -15f), new Vector2(panelWidth - 70f, 24f));
+            Place(compactButton, new Vector2(panelWidth - 43f, -15f), new Vector2(24f, 22f));
+            Place(minimizeButton, new Vector2(panelWidth - 16f, -15f), new Vector2(24f, 22f));
             AllaRio.CoreInventory.NativeUi.SetButtonText(minimizeButton, mini ? "□" : "_");
-            int col = 0;
-            EquipmentModule.LogLayoutOnce(width_local, height, x0, extraHeight, s);
+            int shownIndex = 0;
+            EquipmentModule.LogLayoutOnce(panelWidth, height, x0, extraHeight, s);
             for (int n = 0; n < 16; ++n)
             {
                 int idx = first + n;
@@ -633,18 +632,18 @@ namespace AllaRio.CoreEquipment
                 // visible slots fill 4 rows with no gaps.
                 if (compact)
                 {
-                    ordinal = col;
-                    ++col;
+                    ordinal = shownIndex;
+                    ++shownIndex;
                 }
                 else
                 {
                     ordinal = n;
                 }
 
-                int c = compact ? ordinal % 2 : ordinal % 4, r2 = compact ? ordinal / 2 : ordinal / 4;
+                int column = compact ? ordinal % 2 : ordinal % 4, row = compact ? ordinal / 2 : ordinal / 4;
                 float px = full ? x0 : pad,
                     py = top + (full ? extraHeight : 0f);
-                r.anchoredPosition = new Vector2(px + s * 0.5f + c * s, -py - s * 0.5f - r2 * s);
+                r.anchoredPosition = new Vector2(px + s * 0.5f + column * s, -py - s * 0.5f - row * s);
                 e.m_button.interactable = EquipmentModule.Unlocked(n);
                 SetLabel(e.gameObject, n);
             }

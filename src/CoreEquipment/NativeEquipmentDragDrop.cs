@@ -30,19 +30,19 @@ internal static class NativeEquipmentDragTransition {
  /// </summary>
  [HarmonyPrefix][HarmonyPriority(Priority.First)]
  static bool Prefix(InventoryGui __instance,InventoryGrid grid,Vector2i pos,out State __state){__state=default;var player=Player.m_localPlayer;var drag=EquipmentModule.DraggedItem(__instance);var from=EquipmentModule.DraggedInventory(__instance);
-  if(!player||drag==null||grid==null||from==null)return true;var inv=player.GetInventory();bool source=from==inv;bool target=grid.GetInventory()==inv;
-  int sourceSlot=source?EquipmentModule.SpecialIndex(drag.m_gridPos):-1;int targetSlot=target?EquipmentModule.SpecialIndex(pos):-1;
+  if(!player||drag==null||grid==null||from==null)return true;var inv=player.GetInventory();bool fromPlayer=from==inv;bool toPlayer=grid.GetInventory()==inv;
+  int sourceSlot=fromPlayer?EquipmentModule.SpecialIndex(drag.m_gridPos):-1;int targetSlot=toPlayer?EquipmentModule.SpecialIndex(pos):-1;
   // Drags that touch no special slot are left entirely to the game.
   if(sourceSlot<0&&targetSlot<0)return true;
   var occupant=grid.GetInventory().GetItemAt(pos.x,pos.y);bool wornSource=player.IsItemEquiped(drag);EquipmentModule.LogDrag("BEGIN "+drag.m_shared.m_name+" "+EquipmentModule.LocationName(sourceSlot)+" -> "+EquipmentModule.LocationName(targetSlot));
   // An unworn item dropped on an equipment slot is equipped through the queue instead of moved.
   // From the player's own inventory the drag is cleared and handled here; from another inventory
   // the game moves it first and the postfix equips it.
-  if((targetSlot>=0&&EquipmentModule.IsEquipmentStateSlot(targetSlot))&&!wornSource){if(!EquipmentModule.Unlocked(targetSlot)||!EquipmentModule.Fits(targetSlot,drag))return false;if(source){EquipmentModule.ClearNativeDrag(__instance);bool queued=EquipmentModule.QueueNativeEquip(drag,targetSlot);EquipmentModule.LogDrag("END native equip queued="+queued);return false;}__state=new State{Active=true,Drag=drag,DragShared=drag.m_shared,To=targetSlot,TargetPos=pos};EquipmentModule.SetNativeTransfer(true);return true;}
+  if((targetSlot>=0&&EquipmentModule.IsEquipmentStateSlot(targetSlot))&&!wornSource){if(!EquipmentModule.Unlocked(targetSlot)||!EquipmentModule.Fits(targetSlot,drag))return false;if(fromPlayer){EquipmentModule.ClearNativeDrag(__instance);bool queued=EquipmentModule.QueueNativeEquip(drag,targetSlot);EquipmentModule.LogDrag("END native equip queued="+queued);return false;}__state=new State{Active=true,Drag=drag,DragShared=drag.m_shared,To=targetSlot,TargetPos=pos};EquipmentModule.SetNativeTransfer(true);return true;}
   // Dragging a worn item out to a normal cell unequips it when the cell is empty. When the cell
   // holds a fitting, unworn item, that item is equipped in its place. Any other occupied cell
   // rejects the drag.
-  if(sourceSlot>=0&&EquipmentModule.IsEquipmentStateSlot(sourceSlot)&&wornSource&&target&&targetSlot<0){if(occupant==null){EquipmentModule.ClearNativeDrag(__instance);bool queued=EquipmentModule.QueueNativeUnequip(drag,pos);EquipmentModule.LogDrag("END native unequip queued="+queued);return false;}if(occupant!=drag&&EquipmentModule.Fits(sourceSlot,occupant)&&!player.IsItemEquiped(occupant)){EquipmentModule.ClearNativeDrag(__instance);bool queued=EquipmentModule.QueueNativeEquip(occupant,sourceSlot);EquipmentModule.LogDrag("END native replacement queued="+queued);return false;}EquipmentModule.LogDrag("END rejected: occupied Vanilla destination");return false;}
+  if(sourceSlot>=0&&EquipmentModule.IsEquipmentStateSlot(sourceSlot)&&wornSource&&toPlayer&&targetSlot<0){if(occupant==null){EquipmentModule.ClearNativeDrag(__instance);bool queued=EquipmentModule.QueueNativeUnequip(drag,pos);EquipmentModule.LogDrag("END native unequip queued="+queued);return false;}if(occupant!=drag&&EquipmentModule.Fits(sourceSlot,occupant)&&!player.IsItemEquiped(occupant)){EquipmentModule.ClearNativeDrag(__instance);bool queued=EquipmentModule.QueueNativeEquip(occupant,sourceSlot);EquipmentModule.LogDrag("END native replacement queued="+queued);return false;}EquipmentModule.LogDrag("END rejected: occupied Vanilla destination");return false;}
   __state=new State{Active=true,Drag=drag,DragShared=drag.m_shared,To=-1,TargetPos=pos};EquipmentModule.SetNativeTransfer(true);return true;
  }
  /// <summary>
