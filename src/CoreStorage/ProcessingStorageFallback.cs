@@ -17,7 +17,7 @@ internal sealed class MaterialChoice { public ItemDrop Item=null!; public int Av
 /// one closes the previous one.
 /// </summary>
 internal sealed class MaterialSelector:MonoBehaviour
-{ private static MaterialSelector? current; private System.Action<MaterialChoice,int>? selected; private MaterialChoice? choice; private TMPro.TMP_InputField? amount; private readonly List<Button> choices=new(); private int quantity=1,capacity=1,maximumCapacity=1; private Object target=null!; private bool closing;
+{ private static MaterialSelector? current; private System.Action<MaterialChoice,int>? onCommit; private MaterialChoice? choice; private TMPro.TMP_InputField? amountInput; private readonly List<Button> choiceButtons=new(); private int quantity=1,capacity=1,maximumCapacity=1; private Object target=null!; private bool closing;
   /// <summary>
   /// Visible is true only while a live selector is registered as current.
   /// </summary>
@@ -27,57 +27,57 @@ internal sealed class MaterialSelector:MonoBehaviour
   /// runs only through Commit, after the selector has closed.
   /// </summary>
   public static void Show(List<MaterialChoice> materials,int max,bool oneOnly,Object target,System.Action<MaterialChoice,int> callback)
-  { if(current)current.Close();if(!InventoryGui.instance||materials.Count==0)return;InventoryGui i=InventoryGui.instance;Canvas? root=i.GetComponentInParent<Canvas>(true);Transform parent=root?root.transform:i.transform;var go=new GameObject("CoreMaterialSelector",typeof(RectTransform),typeof(Image),typeof(CanvasGroup));go.transform.SetParent(parent,false);go.transform.SetAsLastSibling();go.SetActive(false);
+  { if(current)current.Close();if(!InventoryGui.instance||materials.Count==0)return;InventoryGui gui=InventoryGui.instance;Canvas? root=gui.GetComponentInParent<Canvas>(true);Transform parent=root?root.transform:gui.transform;var go=new GameObject("CoreMaterialSelector",typeof(RectTransform),typeof(Image),typeof(CanvasGroup));go.transform.SetParent(parent,false);go.transform.SetAsLastSibling();go.SetActive(false);
     // The maximum is at least 1, so the clamp in SetQuantity never receives an upper bound below
     // its lower bound.
-    var selector=go.AddComponent<MaterialSelector>();selector.selected=callback;selector.maximumCapacity=Mathf.Max(1,max);selector.capacity=selector.maximumCapacity;selector.target=target;
+    var selector=go.AddComponent<MaterialSelector>();selector.onCommit=callback;selector.maximumCapacity=Mathf.Max(1,max);selector.capacity=selector.maximumCapacity;selector.target=target;
     try{
       // Every visual is cloned from these vanilla templates. If one is missing, the catch below
       // tears the half-built object down.
-      if(!i.m_craftButton||!i.m_recipeName||!i.m_recipeElementPrefab)throw new System.InvalidOperationException("Vanilla UI templates unavailable.");
+      if(!gui.m_craftButton||!gui.m_recipeName||!gui.m_recipeElementPrefab)throw new System.InvalidOperationException("Vanilla UI templates unavailable.");
     // The width grows 58 per choice plus a 20 margin. For example, 6 materials give 6*58+20 = 368,
     // which exceeds the 310 minimum.
     var r=(RectTransform)go.transform;r.anchorMin=r.anchorMax=new Vector2(.5f,.5f);r.pivot=new Vector2(.5f,.5f);r.sizeDelta=new Vector2(Mathf.Max(oneOnly?260:310,materials.Count*58+20),oneOnly?116:210);
-    var buttonArt=i.m_craftButton.GetComponent<Image>();if(!buttonArt)throw new System.InvalidOperationException("Vanilla button image unavailable.");
+    var buttonArt=gui.m_craftButton.GetComponent<Image>();if(!buttonArt)throw new System.InvalidOperationException("Vanilla button image unavailable.");
     // Render the panel from the vanilla button in this exact parent, without cloning its TMP label/wrapper.
     var frame=go.GetComponent<Image>();frame.sprite=buttonArt.sprite;frame.type=buttonArt.type;frame.color=buttonArt.color;
     // Match the native window family: player input blocked, vanilla backdrop visible.
     var frameGroup=go.GetComponent<CanvasGroup>();frameGroup.interactable=frameGroup.blocksRaycasts=true;frameGroup.ignoreParentGroups=false;
     // Without a raycaster on the root canvas, clicks would never reach the cloned buttons.
     if(root&&!root.GetComponent<GraphicRaycaster>())root.gameObject.AddComponent<GraphicRaycaster>();
-    var title=NativeUi.Text(r,i.m_recipeName,"Choose material",new(r.sizeDelta.x-20,28));NativeUi.Position(title,0,r.sizeDelta.y*.5f-20);
+    var title=NativeUi.Text(r,gui.m_recipeName,"Choose material",new(r.sizeDelta.x-20,28));NativeUi.Position(title,0,r.sizeDelta.y*.5f-20);
     // Buttons are centred on 0 with a 58 step. For example, with 3 materials, start = -58, giving
     // positions -58, 0 and 58.
-    var tpl=i.m_recipeElementPrefab.GetComponentInChildren<UITooltip>(true);float start=-(materials.Count-1)*29;
+    var tpl=gui.m_recipeElementPrefab.GetComponentInChildren<UITooltip>(true);float start=-(materials.Count-1)*29;
     for(int j=0;j<materials.Count;j++)
-    { var material=materials[j];var b=NativeUi.CloneButton(i.m_craftButton,r,"Material_"+material.Item.gameObject.name,new(52,52),()=>selector.Select(material,oneOnly));NativeUi.Position(b,start+j*58,oneOnly?-13:3);foreach(var l in b.GetComponentsInChildren<TMPro.TMP_Text>(true))l.gameObject.SetActive(false);
+    { var material=materials[j];var b=NativeUi.CloneButton(gui.m_craftButton,r,"Material_"+material.Item.gameObject.name,new(52,52),()=>selector.Select(material,oneOnly));NativeUi.Position(b,start+j*58,oneOnly?-13:3);foreach(var l in b.GetComponentsInChildren<TMPro.TMP_Text>(true))l.gameObject.SetActive(false);
       var iconGo=new GameObject("Icon",typeof(RectTransform),typeof(Image));iconGo.transform.SetParent(b.transform,false);
       var icon=iconGo.GetComponent<Image>();icon.sprite=material.Item.m_itemData.GetIcon();icon.preserveAspect=true;icon.raycastTarget=false;
       var iconTransform=(RectTransform)iconGo.transform;iconTransform.anchorMin=Vector2.zero;iconTransform.anchorMax=Vector2.one;iconTransform.offsetMin=new(4,4);iconTransform.offsetMax=new(-4,-4);
       // The count overlays the bottom-right of the icon button.
-      var count=NativeUi.Text(b.transform,i.m_recipeName,material.Available.ToString(),new(46,18));count.alignment=TMPro.TextAlignmentOptions.BottomRight;NativeUi.Position(count,0,-16);
+      var count=NativeUi.Text(b.transform,gui.m_recipeName,material.Available.ToString(),new(46,18));count.alignment=TMPro.TextAlignmentOptions.BottomRight;NativeUi.Position(count,0,-16);
       // A tooltip is added only when the recipe element prefab provides a tooltip template.
-      if(tpl&&tpl.m_tooltipPrefab){var tip=b.gameObject.AddComponent<UITooltip>();tip.m_tooltipPrefab=tpl.m_tooltipPrefab;tip.m_topic=material.Name;}selector.choices.Add(b); }
+      if(tpl&&tpl.m_tooltipPrefab){var tip=b.gameObject.AddComponent<UITooltip>();tip.m_tooltipPrefab=tpl.m_tooltipPrefab;tip.m_topic=material.Name;}selector.choiceButtons.Add(b); }
     // The one-only mode commits on a click, so it has no amount field, step buttons or OK button.
     if(!oneOnly)
-    { selector.amount=NativeUi.NumberInput(i.m_craftButton,r,i.m_recipeName,new(64,28),selector.Parse);NativeUi.Position(selector.amount,0,-52);
-      NativeUi.Position(NativeUi.CloneButton(i.m_craftButton,r,"Minus",new(32,28),()=>selector.SetQuantity(selector.quantity-1)),-52,-52);
-      NativeUi.Position(NativeUi.CloneButton(i.m_craftButton,r,"Plus",new(32,28),()=>selector.SetQuantity(selector.quantity+1)),52,-52);
+    { selector.amountInput=NativeUi.NumberInput(gui.m_craftButton,r,gui.m_recipeName,new(64,28),selector.Parse);NativeUi.Position(selector.amountInput,0,-52);
+      NativeUi.Position(NativeUi.CloneButton(gui.m_craftButton,r,"Minus",new(32,28),()=>selector.SetQuantity(selector.quantity-1)),-52,-52);
+      NativeUi.Position(NativeUi.CloneButton(gui.m_craftButton,r,"Plus",new(32,28),()=>selector.SetQuantity(selector.quantity+1)),52,-52);
       // All sets the quantity to the current capacity, which is limited by the selected material's
       // stock.
-      var all=NativeUi.CloneButton(i.m_craftButton,r,"All",new(58,28),()=>selector.SetQuantity(selector.capacity));NativeUi.SetButtonText(all,"Tout");NativeUi.Position(all,108,-52);
+      var all=NativeUi.CloneButton(gui.m_craftButton,r,"All",new(58,28),()=>selector.SetQuantity(selector.capacity));NativeUi.SetButtonText(all,"Tout");NativeUi.Position(all,108,-52);
       // Keep both commands separated from the value and ordered by safety/frequency.
-      var ok=NativeUi.CloneButton(i.m_craftButton,r,"Confirm",new(72,28),selector.Confirm);NativeUi.SetButtonText(ok,"OK");NativeUi.Position(ok,-42,-84);
-      var cancel=NativeUi.CloneButton(i.m_craftButton,r,"Cancel",new(72,28),selector.Close);NativeUi.SetButtonText(cancel,"Annuler");NativeUi.Position(cancel,42,-84); }
+      var ok=NativeUi.CloneButton(gui.m_craftButton,r,"Confirm",new(72,28),selector.Confirm);NativeUi.SetButtonText(ok,"OK");NativeUi.Position(ok,-42,-84);
+      var cancel=NativeUi.CloneButton(gui.m_craftButton,r,"Cancel",new(72,28),selector.Close);NativeUi.SetButtonText(cancel,"Annuler");NativeUi.Position(cancel,42,-84); }
     else
-    { var cancel=NativeUi.CloneButton(i.m_craftButton,r,"Cancel",new(82,28),selector.Close);NativeUi.SetButtonText(cancel,"Annuler");NativeUi.Position(cancel,0,-47); }
+    { var cancel=NativeUi.CloneButton(gui.m_craftButton,r,"Cancel",new(82,28),selector.Close);NativeUi.SetButtonText(cancel,"Annuler");NativeUi.Position(cancel,0,-47); }
     // The first material is preselected, and the capacity becomes the lower of the station room
     // and its stock. For example, room 10 and stock 4 give a capacity of 4.
     selector.choice=materials[0];selector.capacity=Mathf.Min(selector.maximumCapacity,materials[0].Available);selector.SetQuantity(1);
     // Registration happens only after every child exists.
     current=selector; go.SetActive(true); CoreUiWindows.Open(selector,selector.Close); Canvas.ForceUpdateCanvases();
     // Focus moves to the first choice so gamepad navigation starts inside the pop-up.
-    if(EventSystem.current&&selector.choices.Count>0)EventSystem.current.SetSelectedGameObject(selector.choices[0].gameObject);
+    if(EventSystem.current&&selector.choiceButtons.Count>0)EventSystem.current.SetSelectedGameObject(selector.choiceButtons[0].gameObject);
     }catch(System.Exception ex){CoreUiWindows.CloseRegistration(selector);Object.Destroy(go);ZLog.LogError("ValheimCore material selector disabled: "+ex);}
   }
   /// <summary>
@@ -92,12 +92,12 @@ internal sealed class MaterialSelector:MonoBehaviour
   /// <summary>
   /// The amount is written back without notification so Parse is not re-entered.
   /// </summary>
-  private void SetQuantity(int value){quantity=Mathf.Clamp(value,1,Mathf.Max(1,capacity));if(amount)amount.SetTextWithoutNotify(quantity.ToString());}
+  private void SetQuantity(int value){quantity=Mathf.Clamp(value,1,Mathf.Max(1,capacity));if(amountInput)amountInput.SetTextWithoutNotify(quantity.ToString());}
   /// <summary>
   /// The callback and choice are captured before Close, which clears current and destroys the
   /// object. The callback then runs after the pop-up is gone.
   /// </summary>
-  private void Confirm(){if(choice!=null)Commit(quantity);}private void Commit(int value){var callback=selected;var material=choice;Close();callback(material!,value);}
+  private void Confirm(){if(choice!=null)Commit(quantity);}private void Commit(int value){var callback=onCommit;var material=choice;Close();callback(material!,value);}
   /// <summary>
   /// The pop-up closes itself when the station is destroyed or the local player is gone.
   /// </summary>

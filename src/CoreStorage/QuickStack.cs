@@ -10,7 +10,7 @@ namespace AllaRio.CoreStorage {
 	/// </summary>
 	public static class QuickStack {
 		internal static bool IsRunning=>running;
-		static readonly System.Collections.Generic.Queue<StorageEntry> pending=new System.Collections.Generic.Queue<StorageEntry>();
+		static readonly Queue<StorageEntry> pending=new Queue<StorageEntry>();
 		static readonly Dictionary<Container,int> ignoredResponses=new Dictionary<Container,int>();
 		static Player player;
 		static StorageEntry waiting;
@@ -35,15 +35,15 @@ namespace AllaRio.CoreStorage {
 			Continue(); return total;
 		}
 		internal static void UpdateInput(){
-			var localPlayer=Player.m_localPlayer; bool inventory=InventoryGui.IsVisible();
+			var localPlayer=Player.m_localPlayer; bool inventoryVisible=InventoryGui.IsVisible();
 			// A running transaction is dropped if the inventory closes or the local player
 			// changes, since the stored player would no longer be the one acting.
-			if(running&&(!localPlayer||player!=localPlayer||!inventory)){
+			if(running&&(!localPlayer||player!=localPlayer||!inventoryVisible)){
 				AllaRio.ValheimCore.CorePlugin.LogStorage("QuickStack : transaction annulée à la fermeture ou au changement de joueur.");
 				Cancel();
 			}
 			Tick();
-			if(!inventory||StoragePolicy.ClientQuickStackKey==null||!AllaRio.ValheimCore.CoreInput.IsDown(StoragePolicy.ClientQuickStackKey.Value))return;
+			if(!inventoryVisible||StoragePolicy.ClientQuickStackKey==null||!AllaRio.ValheimCore.CoreInput.IsDown(StoragePolicy.ClientQuickStackKey.Value))return;
 			if(!StoragePolicy.ClientQuickStackEnabled.Value){AllaRio.ValheimCore.CorePlugin.LogStorage("QuickStack : R ignoré, fonction désactivée.");return;}
 			if(AllaRio.ValheimCore.CoreUiWindows.Active){AllaRio.ValheimCore.CorePlugin.LogStorage("QuickStack : R ignoré, fenêtre Core active.");return;}
 			if(AllaRio.CoreInventory.InventoryAccess.Typing){AllaRio.ValheimCore.CorePlugin.LogStorage("QuickStack : R ignoré, champ de saisie actif.");return;}

@@ -32,7 +32,7 @@ namespace AllaRio.CoreStorage {
 		/// <summary>
 		/// Hash mixes the name hash with the quality; equality needs both to match.
 		/// </summary>
-		struct ResourceKey:IEquatable<ResourceKey>{readonly string name;readonly int quality;public ResourceKey(string n,int q){name=n;quality=q;}public bool Equals(ResourceKey other){return name==other.name&&quality==other.quality;}public override bool Equals(object other){return other is ResourceKey&&Equals((ResourceKey)other);}public override int GetHashCode(){return name.GetHashCode()^quality;}}
+		struct ResourceKey:IEquatable<ResourceKey>{readonly string name;readonly int quality;public ResourceKey(string n,int q){name=n;quality=q;}public bool Equals(ResourceKey other){return name==other.name&&quality==other.quality;}public override bool Equals(object other){return other is ResourceKey key&&Equals(key);}public override int GetHashCode(){return name.GetHashCode()^quality;}}
 	}
 	public sealed class ResourceCost{
 		public string Name;
@@ -73,10 +73,10 @@ namespace AllaRio.CoreStorage {
 		}
 		public static bool Prepare(Player player,List<ResourceCost> costs,float range,bool commit=true){
 			if(costs==null)return false;
-			var inventory=player.GetInventory();bool short_=false;
-			foreach(var cost in costs)if(AllaRio.CoreInventory.InventoryAccess.Count(inventory,cost.Name,cost.Quality)<cost.Amount){short_=true;break;}
+			var inventory=player.GetInventory();bool inventoryShort=false;
+			foreach(var cost in costs)if(AllaRio.CoreInventory.InventoryAccess.Count(inventory,cost.Name,cost.Quality)<cost.Amount){inventoryShort=true;break;}
 			// If the inventory already covers every cost, nothing is moved from chests.
-			if(!short_)return true;
+			if(!inventoryShort)return true;
 			var snapshot=Snapshot(player,range);var sources=UnsynchronizedSources(player,costs,snapshot,out bool enough);
 			if(!enough)return false;
 			// Chests owned by other clients must be synchronised first, so the attempt fails now
@@ -143,16 +143,16 @@ namespace AllaRio.CoreStorage {
 				}
 				return Math.Min(1000,result);
 			}
-			int choice=0;bool any=false;var station=player.GetCurrentCraftingStation();
+			int best=0;bool any=false;var station=player.GetCurrentCraftingStation();
 			foreach(var requirement in recipe.m_resources){
 				if(!requirement.m_resItem||station&&station.m_upgrader!=requirement.m_upgraderResource||!station&&requirement.m_upgraderResource)continue;
 				int cost=requirement.GetAmount(quality);if(cost<=0)continue;int available=0;string name=requirement.m_resItem.m_itemData.m_shared.m_name;
 				// Takes the best single quality, since one craft must use one quality.
 				for(int q=1;q<=requirement.m_resItem.m_itemData.m_shared.m_maxQuality;q++)available=Math.Max(available,snapshot==null?AllaRio.CoreInventory.InventoryAccess.Count(player.GetInventory(),name,q):snapshot.Count(name,q));
-				int maximum=available/cost;any=true;choice=Math.Max(choice,maximum);
+				any=true;best=Math.Max(best,available/cost);
 			}
 			// A recipe with no applicable requirement counts as craftable once.
-			return any?Math.Min(1000,choice):1;
+			return any?Math.Min(1000,best):1;
 		}
 	}
 	public static class ResourceView {

@@ -123,17 +123,17 @@ public static class StoragePolicy
     }
 
     /// <summary>Applies a policy received from the server; invalid ranges are ignored.</summary>
-    public static void ReceiveFromCore(bool q, float qr, bool c, float cr, bool b, float br)
+    public static void ReceiveFromCore(bool rangeSync, float quickStackRange, bool craftEnabled, float craftDistance, bool buildEnabled, float buildDistance)
     {
         // The whole policy is rejected if any one range is invalid, so nothing is partly applied.
         // The limits of 150 and 200 match the AcceptableValueRange bounds.
-        if (!ValidRange(qr, 150f) || !ValidRange(cr, 200f) || !ValidRange(br, 200f)) return;
-        QuickStackRangeSync = q;
-        ServerQuickStackRange = qr;
-        CraftFromContainers = c;
-        CraftRange = cr;
-        BuildFromContainers = b;
-        BuildRange = br;
+        if (!ValidRange(quickStackRange, 150f) || !ValidRange(craftDistance, 200f) || !ValidRange(buildDistance, 200f)) return;
+        QuickStackRangeSync = rangeSync;
+        ServerQuickStackRange = quickStackRange;
+        CraftFromContainers = craftEnabled;
+        CraftRange = craftDistance;
+        BuildFromContainers = buildEnabled;
+        BuildRange = buildDistance;
         Received = true;
         StorageRegistry.Invalidate();
         Changed?.Invoke();

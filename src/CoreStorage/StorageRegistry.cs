@@ -53,7 +53,7 @@ public static class StorageRegistry
         private readonly long player = p;
         private readonly float range = r;
         public bool Equals(QueryKey x) => player == x.player && range == x.range;
-        public override bool Equals(object x) => x is QueryKey && Equals((QueryKey)x);
+        public override bool Equals(object x) => x is QueryKey key && Equals(key);
         public override int GetHashCode() => player.GetHashCode() ^ range.GetHashCode();
     }
 
@@ -215,7 +215,7 @@ public static class StorageRegistry
         {
             // This is true when the revision differs. If only the position changed and the order
             // stayed the same, the old snapshot is kept.
-            bool movedOnly = cached.Revision != Revision;
+            bool revisionChanged = cached.Revision != Revision;
             cached.Sorted.Clear();
             RegistryQueries++;
             foreach (var entry in registry.Values)
@@ -233,7 +233,7 @@ public static class StorageRegistry
             foreach (var candidate in cached.Sorted) { cached.Entries.Add(candidate.Entry); cached.EntrySet.Add(candidate.Entry); }
             cached.Position = position; cached.Revision = Revision; cached.Frame = -1;
             // Frame is reset here and set again only when a snapshot is built.
-            if (movedOnly || orderChanged) cached.Snapshot = null;
+            if (revisionChanged || orderChanged) cached.Snapshot = null;
             if (changed) Changed?.Invoke();
         }
 
