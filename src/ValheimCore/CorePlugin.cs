@@ -187,7 +187,7 @@ namespace AllaRio.ValheimCore
         internal static bool CanAdmin { get { return Ready && Authorized && Player.m_localPlayer; } }
         public static float CopperGolemRange => Settings == null ? 100f : Settings.CopperGolemRange;
         public static float WorkshopRange => Settings == null ? 20f : Settings.WorkshopRange;
-        public static bool CopperGolemInstalled => BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("allario.coppergolem");
+        public static bool CopperGolemInstalled => Chainloader.PluginInfos.ContainsKey("allario.coppergolem");
 
         internal static void LogEquipment(string message)
         { if (Instance != null) Instance.Logger.LogInfo("[Equipment] " + message); }
@@ -216,7 +216,7 @@ namespace AllaRio.ValheimCore
             MapAdmin.Initialize(Config);
             CoreEquipment.EquipmentModule.Initialize(Config); harmony = new Harmony(Id);
             InstallPatches();
-            Logger.LogInfo("ValheimCore 1.0.7 — F4, autorité serveur intégrée");
+            Logger.LogInfo("ValheimCore " + Version + " — F4, autorité serveur intégrée");
         }
         private void InstallPatches()
         {
@@ -377,20 +377,20 @@ namespace AllaRio.ValheimCore
                 bool admin = p.ReadBool(); CoreSettings s = new CoreSettings(); s.Built = p.ReadSingle(); s.Dirt = p.ReadSingle(); s.Stone = p.ReadSingle();
                 s.Lights = p.ReadBool(); s.Kiln = p.ReadBool(); s.Furnace = p.ReadBool(); s.HighFurnace = p.ReadBool(); s.EitrRefinery = p.ReadBool(); s.CookingOvens = p.ReadBool(); s.ShieldGenerator = p.ReadBool(); s.ProcessorCapacity = p.ReadInt();
                 s.TamingSpeed = p.ReadSingle(); s.BirthSpeed = p.ReadSingle(); s.GrowthSpeed = p.ReadSingle(); s.StarChance = p.ReadSingle(); s.UtilitySlots = p.ReadInt(); s.ArrowSlotsActive = p.ReadInt(); s.ConsumableSlotsActive = p.ReadInt(); s.WorkshopRange = p.ReadSingle(); s.CopperGolemRange = p.ReadSingle(); s.ShieldRange = p.ReadSingle(); s.ShieldOpacity = p.ReadSingle(); s.ComfortRange = p.ReadSingle(); bool storageSync = p.ReadBool(); float storageRange = p.ReadSingle(); bool craft = p.ReadBool(); float craftRange = p.ReadSingle(); bool build = p.ReadBool(); float buildRange = p.ReadSingle();
-                float tod = p.ReadSingle(); string patch = p.ReadString();
+                float tod = p.ReadSingle(); string trailer = p.ReadString();
                 // Every value is range-checked before any of it is applied, so a malformed
                 // snapshot leaves the previous Settings, lease and time of day untouched instead
                 // of applying half of them.
-                if (Single.IsNaN(tod) || Single.IsInfinity(tod) || tod < -1f || tod > 1f || patch.Length > 128) return;
+                if (Single.IsNaN(tod) || Single.IsInfinity(tod) || tod < -1f || tod > 1f || trailer.Length > 128) return;
                 if (!CoreSettings.ValidSpeed(s.Built) || !CoreSettings.ValidSpeed(s.Dirt) || !CoreSettings.ValidSpeed(s.Stone) || !CoreSettings.ValidRate(s.TamingSpeed) || !CoreSettings.ValidRate(s.BirthSpeed) || !CoreSettings.ValidRate(s.GrowthSpeed) || !CoreSettings.ValidPercent(s.StarChance) || !CoreSettings.ValidProcessorCapacity(s.ProcessorCapacity) || s.UtilitySlots < 1 || s.UtilitySlots > 3 || s.ArrowSlotsActive < 1 || s.ArrowSlotsActive > 4 || s.ConsumableSlotsActive < 1 || s.ConsumableSlotsActive > 4 || !CoreSettings.ValidWorkshopRange(s.WorkshopRange) || !CoreSettings.ValidCopperGolemRange(s.CopperGolemRange) || !CoreSettings.ValidShieldRange(s.ShieldRange) || !CoreSettings.ValidPercent(s.ShieldOpacity) || !CoreSettings.ValidComfortRange(s.ComfortRange) || !CoreStorage.StoragePolicy.ValidRange(storageRange, 150f) || !CoreStorage.StoragePolicy.ValidRange(craftRange, 200f) || !CoreStorage.StoragePolicy.ValidRange(buildRange, 200f)) return;
-                // wasSynced is true when this is the first snapshot since the session changed or
+                // firstSnapshot is true when this is the first snapshot since the session changed or
                 // since Ready lapsed, which forces the building ranges to be reapplied even if
                 // no range changed.
-                bool wasSynced = !Synced; CoreSettings old = Settings;
+                bool firstSnapshot = !Synced; CoreSettings old = Settings;
                 // Each accepted snapshot extends the client lease by 8 seconds; with a query every
                 // 2 seconds, about three replies can be lost before Ready turns false.
                 Settings = s; Authorized = admin; Synced = true; leaseUntil = Time.unscaledTime + 8f;
-                if (wasSynced || !Mathf.Approximately(old.WorkshopRange, s.WorkshopRange) || !Mathf.Approximately(old.ShieldRange, s.ShieldRange) || !Mathf.Approximately(old.ShieldOpacity, s.ShieldOpacity)) BuildingModule.ApplyRangeSoon();
+                if (firstSnapshot || !Mathf.Approximately(old.WorkshopRange, s.WorkshopRange) || !Mathf.Approximately(old.ShieldRange, s.ShieldRange) || !Mathf.Approximately(old.ShieldOpacity, s.ShieldOpacity)) BuildingModule.ApplyRangeSoon();
                 CoreStorage.StoragePolicy.ReceiveFromCore(storageSync, storageRange, craft, craftRange, build, buildRange); serverTimeOfDay = tod;
                 if (status.StartsWith("Serveur") || status.StartsWith("En attente")) status = "Réglages synchronisés avec le serveur.";
             } catch (Exception e) { Logger.LogWarning("État Core invalide : " + e.Message); }
@@ -530,11 +530,11 @@ namespace AllaRio.ValheimCore
             }
             if (current.type == EventType.KeyDown && current.keyCode == MenuKey.Value.MainKey && !CoreInput.IsDown(MenuKey.Value))
             {
-                bool modifiers = true;
+                bool modifiersHeld = true;
                 // The menu key closes the menu only when all of its modifiers are also held; a
                 // press that Update already toggled this frame is not handled twice.
-                foreach (KeyCode modifier in MenuKey.Value.Modifiers) modifiers &= Input.GetKey(modifier);
-                if (modifiers) { SetVisible(false); current.Use(); return; }
+                foreach (KeyCode modifier in MenuKey.Value.Modifiers) modifiersHeld &= Input.GetKey(modifier);
+                if (modifiersHeld) { SetVisible(false); current.Use(); return; }
             }
             if (current.type == EventType.MouseDown) GUI.FocusControl(null);
 
@@ -578,7 +578,7 @@ namespace AllaRio.ValheimCore
             if (tab == 3) DrawStorage();
             else if (tab == 5) EquipmentModule.DrawSettings(CanAdmin, RequestSetting);
             else if (tab == 6) BuildingModule.DrawSettings(CanAdmin, RequestSetting);
-            else if (!Ready) GUILayout.Label("En attente d'un serveur équipé de ValheimCore 1.0.7.");
+            else if (!Ready) GUILayout.Label("En attente d'un serveur équipé de ValheimCore " + Version + ".");
             else if (tab == 4) DrawTame();
             else { bool oldEnabled = GUI.enabled; GUI.enabled = CanAdmin; if (tab == 0) DrawMovement(); else if (tab == 1) DrawAdmin(); else if (tab == 2) DrawResources(); GUI.enabled = oldEnabled; }
             GUILayout.EndScrollView();
@@ -705,13 +705,13 @@ namespace AllaRio.ValheimCore
             GUILayout.Label("QuickStack Range   " + CoreStorage.StoragePolicy.QuickStackRange.ToString("0") + " m");
             // The client slider is editable only until the server has sent a policy or while the
             // server does not enforce its own range.
-            bool ownerRange = !CoreStorage.StoragePolicy.Received || !CoreStorage.StoragePolicy.QuickStackRangeSync;
+            bool clientOwnsRange = !CoreStorage.StoragePolicy.Received || !CoreStorage.StoragePolicy.QuickStackRangeSync;
             bool oldEnabled = GUI.enabled;
-            GUI.enabled = oldEnabled && ownerRange;
+            GUI.enabled = oldEnabled && clientOwnsRange;
             float range = Mathf.Round(GUILayout.HorizontalSlider(CoreStorage.StoragePolicy.ClientQuickStackRange.Value, 0f, 150f));
             if (range != CoreStorage.StoragePolicy.ClientQuickStackRange.Value) CoreStorage.StoragePolicy.ClientQuickStackRange.Value = range;
             GUI.enabled = oldEnabled;
-            if (!ownerRange) GUILayout.Label("Portée imposée par le serveur : " + CoreStorage.StoragePolicy.ServerQuickStackRange.ToString("0") + " m");
+            if (!clientOwnsRange) GUILayout.Label("Portée imposée par le serveur : " + CoreStorage.StoragePolicy.ServerQuickStackRange.ToString("0") + " m");
             bool enabled = GUILayout.Toggle(CoreStorage.StoragePolicy.ClientQuickStackEnabled.Value, "QuickStack Enabled", GUILayout.Height(30));
             if (enabled != CoreStorage.StoragePolicy.ClientQuickStackEnabled.Value) CoreStorage.StoragePolicy.ClientQuickStackEnabled.Value = enabled;
             GUILayout.Space(8); GUILayout.Label(CoreStorage.StoragePolicy.ClientQuickStackKey.Value.ToString() + " while inventory is open = Quick Stack\n" + CoreInventory.InventoryModule.SlotLockKey.Value.ToString() + " while inventory is open = Lock / Unlock slot");
@@ -800,8 +800,8 @@ namespace AllaRio.ValheimCore
         {
             List<string> names = new List<string>();
             if (!RandEventSystem.instance) return names;
-            foreach (RandomEvent random in RandEventSystem.instance.m_events)
-                if (random != null && random.m_enabled && !string.IsNullOrEmpty(random.m_name) && !names.Contains(random.m_name)) names.Add(random.m_name);
+            foreach (RandomEvent randomEvent in RandEventSystem.instance.m_events)
+                if (randomEvent != null && randomEvent.m_enabled && !string.IsNullOrEmpty(randomEvent.m_name) && !names.Contains(randomEvent.m_name)) names.Add(randomEvent.m_name);
             names.Sort(StringComparer.OrdinalIgnoreCase);
             return names;
         }

@@ -28,7 +28,7 @@ public static class CoreUiWindows
         if (windows.Count == 0)
         {
             previousLock = Cursor.lockState;
-            previousCursor = Cursor.visible;
+            previousCursorVisible = Cursor.visible;
         }
         windows.Add(new Entry { Owner = owner, Close = close, PreviousFocus = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null });
         MaintainCursor();
@@ -86,15 +86,15 @@ public static class CoreUiWindows
         var focused = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
         if (focused)
         {
-            var text = focused.GetComponent<TMPro.TMP_InputField>();
-            if (text)
+            var tmpField = focused.GetComponent<TMPro.TMP_InputField>();
+            if (tmpField)
             {
-                text.DeactivateInputField();
+                tmpField.DeactivateInputField();
             }
-            var ui = focused.GetComponent<InputField>();
-            if (ui)
+            var legacyField = focused.GetComponent<InputField>();
+            if (legacyField)
             {
-                ui.DeactivateInputField();
+                legacyField.DeactivateInputField();
             }
             EventSystem.current.SetSelectedGameObject(null);
         }
@@ -125,7 +125,7 @@ public static class CoreUiWindows
     static void RestoreCursor()
     {
         ZCursor.LockState = previousLock;
-        if (previousCursor)
+        if (previousCursorVisible)
         {
             ZCursor.Show();
         }
@@ -143,5 +143,5 @@ public static class CoreUiWindows
     }
 
     static CursorLockMode previousLock;
-    static bool previousCursor;
+    static bool previousCursorVisible;
 }

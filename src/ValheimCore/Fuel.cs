@@ -48,7 +48,7 @@ internal static class Fuel
         }
         // Vanilla values are captured once, on first sight, so later passes never read an already
         // overridden capacity.
-        var entry = Capacities.GetValue(smelter, static value => new CapacityCache { Ore = value.m_maxOre, Fuel = value.m_maxFuel });
+        var entry = Capacities.GetValue(smelter, static instance => new CapacityCache { Ore = instance.m_maxOre, Fuel = instance.m_maxFuel });
         var capacity = CorePlugin.Settings.ProcessorCapacity;
         // Applied starts at -1, so the first call always writes; after that, writes happen only
         // when the setting changes.

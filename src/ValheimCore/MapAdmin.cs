@@ -14,8 +14,8 @@ internal static class MapAdmin
     /// Shortcut and toggle are bound in the client config by Initialize; they are read only after
     /// it has run.
     /// </summary>
-    internal static BepInEx.Configuration.ConfigEntry<BepInEx.Configuration.KeyboardShortcut> TeleportShortcut;
-    internal static BepInEx.Configuration.ConfigEntry<bool> ShowCoordinates;
+    internal static ConfigEntry<KeyboardShortcut> TeleportShortcut;
+    internal static ConfigEntry<bool> ShowCoordinates;
     internal static bool Listening { get; private set; }
 
     internal static void Initialize(ConfigFile config)
