@@ -29,7 +29,7 @@ public static class BuildHistory {
 
 internal sealed class CorePieceList:IPieceList {
  private readonly bool mostUsed; private readonly List<PieceSortKey> sorted=new(); private readonly Comparison<PieceSortKey> comparison;
- public CorePieceList(bool history){mostUsed=history;comparison=Compare;}
+ public CorePieceList(bool mostUsed){this.mostUsed=mostUsed;comparison=Compare;}
  public string DisplayName=>mostUsed?"Most Used":"Can Build";
  public bool ShowTags=>false;public bool CanCustomizeTags=>false;public int TagCount=>0;public int TagSeparatorIndex=>-1;
  public string GetTagDisplayName(int index)=>"";public int GetTagIdByIndex(int index)=>index;public void UpdateAvailableTags(PieceTable table){}
@@ -64,7 +64,7 @@ public sealed class BuildExtensions:MonoBehaviour {
  /// replaced so it neither runs the template's action nor takes its key. Does nothing when there
  /// are no tabs.
  /// </summary>
- private void AddTab(IPieceList list){var tabs=Tabs(ui);if(!tabs||tabs.childCount==0)return;var template=tabs.GetChild(0).GetComponentInChildren<TMP_Text>();int index=Lists(ui).Count;var button=UnityEngine.Object.Instantiate(tabs.GetChild(0).GetComponent<Button>(),tabs);button.name="Core"+list.DisplayName.Replace(" ","");button.onClick=new Button.ButtonClickedEvent();button.onClick.AddListener(()=>{ui.SelectPieceList(index,false);});foreach(var label in button.GetComponentsInChildren<TMP_Text>(true))label.text=list.DisplayName;foreach(var pad in button.GetComponentsInChildren<UIGamePad>(true)){pad.m_zinputKey="";pad.m_keyCode=KeyCode.None;if(pad.m_hint)pad.m_hint.SetActive(false);}Lists(ui).Add(list);TabButtons(ui).Add(button);Handler(ui).m_tabs.Add(new TabHandler.Tab{m_button=button});}
+ private void AddTab(IPieceList list){var tabs=Tabs(ui);if(!tabs||tabs.childCount==0)return;int index=Lists(ui).Count;var button=UnityEngine.Object.Instantiate(tabs.GetChild(0).GetComponent<Button>(),tabs);button.name="Core"+list.DisplayName.Replace(" ","");button.onClick=new Button.ButtonClickedEvent();button.onClick.AddListener(()=>{ui.SelectPieceList(index,false);});foreach(var label in button.GetComponentsInChildren<TMP_Text>(true))label.text=list.DisplayName;foreach(var pad in button.GetComponentsInChildren<UIGamePad>(true)){pad.m_zinputKey="";pad.m_keyCode=KeyCode.None;if(pad.m_hint)pad.m_hint.SetActive(false);}Lists(ui).Add(list);TabButtons(ui).Add(button);Handler(ui).m_tabs.Add(new TabHandler.Tab{m_button=button});}
  /// <summary>
  /// The refresh waits until the menu is visible, then runs at most once per batch of changes.
  /// </summary>

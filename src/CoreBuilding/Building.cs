@@ -57,8 +57,7 @@ namespace AllaRio.CoreBuilding
             // Setting the extension timer makes the station look for its extensions again soon
             // after a range change.
             Timer(station) = 2f;
-            var range = StationRange(station);
-            ResizeArea(station, range);
+            ResizeArea(station, StationRange(station));
         }
 
         internal static float StationRange(CraftingStation station)
@@ -292,9 +291,9 @@ namespace AllaRio.CoreBuilding
                     {
                         // After a failed AddItem, whatever part of the stack is left in
                         // data.m_stack goes to the ground and the rest counts as refunded.
-                        var inventorySpace = Mathf.Clamp(data.m_stack, 0, stack);
-                        refunded += stack - inventorySpace;
-                        if (inventorySpace > 0) { DropAtFeet(player, prefab, inventorySpace, cheated); dropped += inventorySpace; }
+                        var leftover = Mathf.Clamp(data.m_stack, 0, stack);
+                        refunded += stack - leftover;
+                        if (leftover > 0) { DropAtFeet(player, prefab, leftover, cheated); dropped += leftover; }
                     }
                     remaining -= stack;
                 }

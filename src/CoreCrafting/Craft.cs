@@ -20,7 +20,7 @@ public sealed class CraftControls : MonoBehaviour
     internal Scrollbar RecipeScrollbar { get; private set; }
     internal float ControlsHeight { get; private set; }
 
-    private TMP_InputField amount;
+    private TMP_InputField quantityInput;
     private RectTransform quantityRow;
     private int lastQuantity = -1;
     private int originalMultiAmount;
@@ -105,9 +105,9 @@ public sealed class CraftControls : MonoBehaviour
         NativeUi.Position(NativeUi.CloneButton(gui.m_craftButton, quantityRow, "CoreMinus",
             new Vector2(32, 26), () => SetQuantity(Quantity - Increment())), -90, 0);
 
-        amount = NativeUi.NumberInput(gui.m_craftButton, quantityRow, gui.m_recipeName,
+        quantityInput = NativeUi.NumberInput(gui.m_craftButton, quantityRow, gui.m_recipeName,
             new Vector2(65, 26), ParseQuantity);
-        NativeUi.Position(amount, -35, 0);
+        NativeUi.Position(quantityInput, -35, 0);
 
         NativeUi.Position(NativeUi.CloneButton(gui.m_craftButton, quantityRow, "CorePlus",
             new Vector2(32, 26), () => SetQuantity(Quantity + Increment())), 18, 0);
@@ -262,9 +262,9 @@ public sealed class CraftControls : MonoBehaviour
         TouchMulti(Gui) = Quantity > 1;
         // Writing the text without notification avoids calling ParseQuantity again; the text only
         // changes when the value does, or after it was typed.
-        if (amount && lastQuantity != Quantity)
+        if (quantityInput && lastQuantity != Quantity)
         {
-            amount.SetTextWithoutNotify(Quantity.ToString());
+            quantityInput.SetTextWithoutNotify(Quantity.ToString());
             lastQuantity = Quantity;
         }
     }
@@ -404,7 +404,7 @@ internal static class CraftUiAttach
         CraftControls controls = null;
         try
         {
-            controls = objectRoot.transform.gameObject.AddComponent<CraftControls>();
+            controls = objectRoot.AddComponent<CraftControls>();
             controls.Build(__instance, recipes);
             // The recipe list is pushed down by the controls' height to make room for the search
             // and filter strip.
@@ -440,7 +440,7 @@ internal static class CraftRecipeGrid
         content.anchoredPosition = new Vector2(content.anchoredPosition.x, 0);
         var grid = content.GetComponent<GridLayoutGroup>() ?? content.gameObject.AddComponent<GridLayoutGroup>();
         const float spacing = 4;
-        float available = content.transform.parent is RectTransform parent ? parent.rect.width : content.rect.width;
+        float available = content.parent is RectTransform parent ? parent.rect.width : content.rect.width;
         // Four columns share the viewport width after three gaps, e.g. 220 wide gives (220 - 12) /
         // 4 = 52 per cell; never below 36.
         float cell = Mathf.Max(36, (available - spacing * 3) / 4);
@@ -453,7 +453,7 @@ internal static class CraftRecipeGrid
         var fitter = content.GetComponent<ContentSizeFitter>() ?? content.gameObject.AddComponent<ContentSizeFitter>();
         fitter.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
         fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
-        var viewport = content.transform.parent as RectTransform;
+        var viewport = content.parent as RectTransform;
         var scroll = viewport ? viewport.GetComponent<ScrollRect>() ?? viewport.gameObject.AddComponent<ScrollRect>() : null;
         if (scroll)
         {
@@ -468,7 +468,7 @@ internal static class CraftRecipeGrid
         {
             var entry = content.GetChild(i);
             // Recipe names are hidden so each entry shows only its icon within the grid cell.
-            foreach (var text in entry.GetComponentsInChildren<TMPro.TMP_Text>(true))
+            foreach (var text in entry.GetComponentsInChildren<TMP_Text>(true))
                 text.gameObject.SetActive(false);
             if (entry.Find("icon") is RectTransform icon)
             {

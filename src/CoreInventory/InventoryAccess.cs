@@ -17,12 +17,12 @@ public static class InventoryAccess
         {
             // Both TMP and legacy input fields count, so hotkeys stay silent while any text field
             // has focus.
-            GameObject g = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
-            if (!g) return false;
-            TMP_InputField m = g.GetComponent<TMP_InputField>();
-            if (m && m.isFocused) return true;
-            InputField l = g.GetComponent<InputField>();
-            return l && l.isFocused;
+            GameObject selected = EventSystem.current ? EventSystem.current.currentSelectedGameObject : null;
+            if (!selected) return false;
+            TMP_InputField tmpField = selected.GetComponent<TMP_InputField>();
+            if (tmpField && tmpField.isFocused) return true;
+            InputField legacyField = selected.GetComponent<InputField>();
+            return legacyField && legacyField.isFocused;
         }
     }
     public static event Action InventoryChanged;

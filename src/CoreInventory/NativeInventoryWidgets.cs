@@ -65,16 +65,16 @@ public static class NativeUi
     {
         GameObject o = new GameObject("CoreQuantityInput", typeof(RectTransform), typeof(Image), typeof(TMP_InputField));
         o.transform.SetParent(parent, false); RectTransform r = (RectTransform)o.transform; r.sizeDelta = size;
-        Image foundationImage = template.GetComponent<Image>(), image = o.GetComponent<Image>();
-        if (foundationImage) { image.sprite = foundationImage.sprite; image.type = foundationImage.type; image.color = foundationImage.color; }
+        Image templateImage = template.GetComponent<Image>(), image = o.GetComponent<Image>();
+        if (templateImage) { image.sprite = templateImage.sprite; image.type = templateImage.type; image.color = templateImage.color; }
         GameObject area = new GameObject("Text Area", typeof(RectTransform), typeof(RectMask2D)); area.transform.SetParent(r, false);
-        RectTransform arr = (RectTransform)area.transform; arr.anchorMin = Vector2.zero; arr.anchorMax = Vector2.one; arr.offsetMin = new Vector2(5f, 2f); arr.offsetMax = new Vector2(-5f, -2f);
-        GameObject textObject = new GameObject("Text", typeof(RectTransform)); textObject.SetActive(false); textObject.transform.SetParent(arr, false);
+        RectTransform areaRect = (RectTransform)area.transform; areaRect.anchorMin = Vector2.zero; areaRect.anchorMax = Vector2.one; areaRect.offsetMin = new Vector2(5f, 2f); areaRect.offsetMax = new Vector2(-5f, -2f);
+        GameObject textObject = new GameObject("Text", typeof(RectTransform)); textObject.SetActive(false); textObject.transform.SetParent(areaRect, false);
         TextMeshProUGUI text = textObject.AddComponent<TextMeshProUGUI>(); ApplyFont(text, font); text.fontSize = font.fontSize; text.color = font.color; text.alignment = TextAlignmentOptions.Center;
         RectTransform textRect = text.rectTransform; textRect.anchorMin = Vector2.zero; textRect.anchorMax = Vector2.one; textRect.offsetMin = textRect.offsetMax = Vector2.zero;
         textObject.SetActive(true);
         // Whole numbers only, at most 4 characters.
-        TMP_InputField input = o.GetComponent<TMP_InputField>(); input.textComponent = text; input.textViewport = arr; input.contentType = TMP_InputField.ContentType.IntegerNumber; input.characterLimit = 4; input.lineType = TMP_InputField.LineType.SingleLine;
+        TMP_InputField input = o.GetComponent<TMP_InputField>(); input.textComponent = text; input.textViewport = areaRect; input.contentType = TMP_InputField.ContentType.IntegerNumber; input.characterLimit = 4; input.lineType = TMP_InputField.LineType.SingleLine;
         // Exactly one Selectable must be present, or the object is destroyed and the call throws.
         if (o.GetComponents<Selectable>().Length != 1) { UnityEngine.Object.Destroy(o); throw new InvalidOperationException("Quantity input must contain exactly one Selectable."); }
         // Starts at "1". ended gets the raw text and must parse it.
@@ -84,8 +84,8 @@ public static class NativeUi
     public static TMP_InputField Search(Transform parent, Button buttonTemplate, TMP_Text template, Vector2 size, Action<string> changed)
     {
         GameObject o = new GameObject("Search", typeof(RectTransform), typeof(Image)); o.transform.SetParent(parent, false); RectTransform r = (RectTransform)o.transform; r.sizeDelta = size;
-        Image foundationImage = buttonTemplate.GetComponent<Image>(), image = o.GetComponent<Image>();
-        if (foundationImage) { image.sprite = foundationImage.sprite; image.type = foundationImage.type; image.color = foundationImage.color; }
+        Image templateImage = buttonTemplate.GetComponent<Image>(), image = o.GetComponent<Image>();
+        if (templateImage) { image.sprite = templateImage.sprite; image.type = templateImage.type; image.color = templateImage.color; }
         TMP_InputField input = r.gameObject.AddComponent<TMP_InputField>();
         // Text is 16 narrower and 2 shorter than the field, e.g. 200×26 gives 184×24.
         TMP_Text field = Text(r, template, "", size - new Vector2(16f, 2f)); field.alignment = TextAlignmentOptions.Left;

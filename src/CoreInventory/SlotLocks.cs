@@ -22,9 +22,9 @@ public static class SlotLocks
         if (p && p.m_customData.TryGetValue(Key, out string text))
             foreach (string part in text.Split(';'))
             {
-                string[] c = part.Split(',');
+                string[] coords = part.Split(',');
                 // Stored as "x,y;x,y". Malformed or negative pieces are skipped.
-                if (c.Length == 2 && int.TryParse(c[0], out int x) && int.TryParse(c[1], out int y) && x >= 0 && y >= 0) slots.Add(new Vector2i(x, y));
+                if (coords.Length == 2 && int.TryParse(coords[0], out int x) && int.TryParse(coords[1], out int y) && x >= 0 && y >= 0) slots.Add(new Vector2i(x, y));
             }
         Revision++;
     }
@@ -34,7 +34,7 @@ public static class SlotLocks
         Ensure(p);
         // Add returns false when the slot is already present, so this flips its state.
         if (!slots.Add(slot)) slots.Remove(slot);
-        var values = new System.Collections.Generic.List<string>();
+        var values = new List<string>();
         foreach (Vector2i value in slots) values.Add(value.x + "," + value.y);
         // The whole set is rewritten on every toggle. An empty set stores an empty value, which
         // reloads as no locks. p must not be null here.
@@ -94,17 +94,17 @@ public sealed class SlotInput : MonoBehaviour
     {
         size = 64f; step = 72f;
         if (!current || !current.grid) return false;
-        var e = Elements(current.grid);
-        if (e.Count == 0) return false;
-        RectTransform r = e[0].GetElementRectTransform();
+        var elements = Elements(current.grid);
+        if (elements.Count == 0) return false;
+        RectTransform r = elements[0].GetElementRectTransform();
         var corners = new Vector3[4]; r.GetWorldCorners(corners);
         Canvas canvas = r.GetComponentInParent<Canvas>();
         Camera camera = canvas && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
         Vector2 min = RectTransformUtility.WorldToScreenPoint(camera, corners[0]), max = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
         size = Mathf.Min(Mathf.Abs(max.x - min.x), Mathf.Abs(max.y - min.y));
-        if (e.Count > 1)
+        if (elements.Count > 1)
         {
-            Vector2 a = RectTransformUtility.WorldToScreenPoint(camera, r.position), b = RectTransformUtility.WorldToScreenPoint(camera, e[1].GetElementRectTransform().position);
+            Vector2 a = RectTransformUtility.WorldToScreenPoint(camera, r.position), b = RectTransformUtility.WorldToScreenPoint(camera, elements[1].GetElementRectTransform().position);
             // If the second element is not beside the first (gap under half a slot), fall back to
             // size + 8, e.g. 64 → 72.
             step = Mathf.Abs(b.x - a.x); if (step < size * 0.5f) step = size + 8f;
@@ -115,14 +115,14 @@ public sealed class SlotInput : MonoBehaviour
     }
     internal void Refresh()
     {
-        var e = Elements(grid);
+        var elements = Elements(grid);
         // A rebuilt grid (new count or new first element) drops the cached colours so they are
         // taken fresh from the new elements.
-        if (count != e.Count || (e.Count > 0 && first != e[0])) { count = e.Count; first = count > 0 ? e[0] : null; normalColors.Clear(); dirty = true; }
+        if (count != elements.Count || (elements.Count > 0 && first != elements[0])) { count = elements.Count; first = count > 0 ? elements[0] : null; normalColors.Clear(); dirty = true; }
         if (!dirty || !Player.m_localPlayer) return;
-        for (int i = 0; i < e.Count; i++)
+        for (int i = 0; i < elements.Count; i++)
         {
-            InventoryElement element = e[i]; ColorBlock colors = element.m_button.colors;
+            InventoryElement element = elements[i]; ColorBlock colors = element.m_button.colors;
             // The first normal colour seen is kept because locked slots overwrite it, and
             // unlocking must put it back.
             if (!normalColors.TryGetValue(element, out Color baseColor)) { baseColor = colors.normalColor; normalColors.Add(element, baseColor); }
